@@ -1,0 +1,298 @@
+using System;
+using System.Web;
+using System.Data;
+using System.Configuration;
+using System.Globalization;
+
+using Mono.Data.Sqlite;
+
+namespace CALRIBEX.DB.Access
+{
+    public sealed class SqliteServer : IDisposable
+    {
+        // Loading connectionstring from [connectionStrings] Web.Config
+        string m_ConnectionString;
+        SqliteConnection m_Connection;
+
+        bool m_Disposed;
+        bool m_IsOpen;
+
+        public string ConnectionString
+        {
+            get { return m_ConnectionString; }
+        }
+
+        public SqliteServer(string connectionName, bool openConnection)
+        {
+            // Initialize m_ConnectionString
+            if (ConfigurationManager.ConnectionStrings[connectionName] == null)
+            {
+                m_ConnectionString = "data source=" + HttpContext.Current.Server.MapPath("~/db/file/CALRIBEX.db");
+            }
+            else
+            {
+                m_ConnectionString = ConfigurationManager.ConnectionStrings[connectionName].ConnectionString;
+            }
+
+            // Initialize m_Connection to database
+            m_Connection = new SqliteConnection();
+
+            if (openConnection)
+            {
+                this.Open();
+            }
+        }
+
+        ~SqliteServer()
+        {
+            Dispose(false);
+        }
+
+        /// <summary>
+        /// Open Connection to database provider
+        /// </summary>
+        public void Open()
+        {
+            if (!m_IsOpen)
+            {
+                try
+                {
+                    m_Connection.ConnectionString = m_ConnectionString;
+                    m_Connection.Open();
+                    m_IsOpen = true;
+                }
+                catch (Exception ex)
+                {
+                    m_Connection = null;
+                    m_IsOpen = false;
+                    throw ex;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Close database connection
+        /// </summary>
+        public void Close()
+        {
+            if (m_Connection != null)
+            {
+                if (m_Connection.State != ConnectionState.Closed)
+                {
+                    m_Connection.Close();
+                }
+
+                m_Connection.Dispose();
+                m_Connection = null;
+            }
+
+            m_IsOpen = false;
+        }
+
+        /// <summary>
+        /// Execute a Sqlite statement against a connection object
+        /// </summary>        
+        public int Execute(string Sqlite, params object[] parameters)
+        {
+            Object Result = null;
+
+            if (m_IsOpen)
+            {
+                using (SqliteCommand m_Command = new SqliteCommand())
+                {
+                    try
+                    {
+                        m_Command.CommandText = ToSqliteCommandString(Sqlite, parameters);
+                        m_Command.Connection = m_Connection;
+
+                        Result = m_Command.ExecuteScalar();
+                    }
+                    catch (SqliteException ex)
+                    {     
+                        throw ex;
+                    }
+                }
+            }
+
+            if (Result == null)
+            {
+                return 0;
+            }
+            else
+            {
+                return Int32.Parse(Result.ToString());
+            }
+        }
+
+        /// <summary>
+        /// Executes a Sqlite query against a connection object and populate a SqliteDataReader object
+        /// </summary>
+        public SqliteDataReader GetDataReader(string Sqlite, params object[] parameters)
+        {
+            return GetDataReader(Sqlite, CommandBehavior.Default, parameters);
+        }
+
+        /// <summary>
+        /// Executes a Sqlite query against a connection object with option to close datareader object after retrieving data and populate a SqliteDataReader object
+        /// </summary>
+        public SqliteDataReader GetDataReader(string Sqlite, CommandBehavior behavior, params object[] parameters)
+        {
+            SqliteDataReader m_DataReader = null;
+
+            if (m_IsOpen)
+            {
+                using (SqliteCommand m_Command = new SqliteCommand())
+                {
+                    try
+                    {
+                        m_Command.CommandText = ToSqliteCommandString(Sqlite, parameters);
+                        m_Command.Connection = m_Connection;
+
+                        m_DataReader = m_Command.ExecuteReader(behavior);
+                    }
+                    catch (SqliteException ex)
+                    {
+                        throw ex;
+                    }
+                }
+            }
+
+            return m_DataReader;
+        }
+
+        /// <summary>
+        /// Executes a Sqlite query and populate a DataSet object
+        /// </summary>
+        public DataSet GetDataSet(string Sqlite, params object[] parameters)
+        {   
+            DataSet m_DataSet = new DataSet();
+            m_DataSet.Locale = CultureInfo.InvariantCulture;
+
+            SqliteDataAdapter da = null;
+
+            if (m_IsOpen)
+            {
+                try
+                {
+                    da = new SqliteDataAdapter(ToSqliteCommandString(Sqlite, parameters), m_Connection);
+                    da.Fill(m_DataSet);
+                }
+                catch (SqliteException ex)
+                {
+                    throw ex;
+                }
+                finally
+                {
+                    if (da != null)
+                    {
+                        da.Dispose();
+                        da = null;
+                    }
+                }
+            }
+
+            return m_DataSet;
+        }
+
+        /// <summary>
+        /// Executes a Sqlite query and populate a DataTable object
+        /// </summary> 
+        public DataTable GetDataTable(string Sqlite, params object[] parameters)
+        {
+            DataTable m_DataTable = new DataTable();
+            SqliteDataReader m_DataReader = null;
+
+            if (m_IsOpen)
+            {
+                try
+                {
+                    m_DataReader = GetDataReader(Sqlite, parameters);
+                    m_DataTable.Load(m_DataReader);
+                }
+                catch (SqliteException ex)
+                {
+                    throw ex;
+                }
+                finally
+                {
+                    if (m_DataReader != null)
+                    {
+                        m_DataReader.Dispose();
+                        m_DataReader = null;
+                    }
+                }
+            }
+
+            return m_DataTable;
+        }
+
+        public string ToSqliteCommandString(string Sqlite, bool ol, params object[] parameters)
+        {
+            return ToSqliteCommandString(Sqlite, parameters);
+        }
+
+        public string ToSqliteCommandString(string Sqlite, object[] values)
+        {
+            if (values != null)
+            {
+                for (int i = 0; i < values.Length; i++)
+                {
+                    if (values[i] == null)
+                    {
+                        values[i] = "";
+                    }
+                    else if (values[i] is bool)
+                    {
+                        values[i] = ((bool)values[i]) ? 1 : 0;
+                    }
+                    else if (values[i] is DateTime)
+                    {
+                        if ((DateTime)values[i] == DateTime.MinValue)
+                        {
+                            values[i] = "";
+                        }
+                    }
+                    else if (values[i] is String)
+                    {
+                        values[i] = values[i].ToString().Replace("'", "''");
+                        values[i] = values[i].ToString().Replace("{", "{{");
+                        values[i] = values[i].ToString().Replace("}", "}}");
+                    }
+                }
+            }
+
+            return String.Format(Sqlite, values);
+        }
+
+        #region IDisposable Members
+
+        /// <summary>
+        /// Dispose
+        /// </summary>
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
+        /// Dispose
+        /// </summary>
+        void Dispose(bool disposeManagedResources)
+        {
+            // Check for disposed
+            if (!m_Disposed)
+            {
+                // If disposing equals true, dispose all managed
+                if (disposeManagedResources)
+                {
+                    this.Close();
+                }
+
+                m_Disposed = true;
+            }
+        }
+
+        #endregion
+    }
+}

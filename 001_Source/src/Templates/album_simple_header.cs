@@ -1,0 +1,15 @@
+using System;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using CALRIBEX.DB;
+
+namespace CALRIBEX.Templates
+{
+    public class album_simple_header : CALRIBEX.DB.BaseUserControl
+    {
+        protected void Page_Load(object sender, EventArgs e)
+        {
+        }
+    }
+}
