@@ -10,7 +10,7 @@ using System.IO;
 
 namespace CALRIBEX
 {
-	public class Files : CALRIBEX.DB.BasePage
+	public class Files : CALRIBEX.BasePage
 	{
 		protected HtmlForm Form1;
 		protected Repeater rptDir;

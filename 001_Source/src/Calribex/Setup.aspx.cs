@@ -43,6 +43,9 @@ namespace CALRIBEX
         protected Button btnMusic;
         protected PlaceHolder plhSync;
 
+        // Mono does not restart the application when web.config is saved: restart it once the page is sent
+        private bool m_Restart;
+
         protected void Page_Load(object sender, EventArgs e)
         {
             if (!IsPostBack && !RunSetup())
@@ -80,6 +83,7 @@ namespace CALRIBEX
                 try
                 {
                     config.Save(ConfigurationSaveMode.Modified, false);
+                    m_Restart = true;
                 }
                 catch
                 {
@@ -133,6 +137,7 @@ namespace CALRIBEX
             config.AppSettings.Settings.Remove("lang");
             config.AppSettings.Settings.Add("lang", this.ddlLang.SelectedValue);
             config.Save();
+            m_Restart = true;
             config = null;
 
             this.plhLang.Visible = false;
@@ -176,6 +181,7 @@ namespace CALRIBEX
             config.AppSettings.Settings.Add("OutputCacheTime", this.txtOutputCache.Text);
             config.AppSettings.Settings.Add("CacheLyrics", this.cbCacheLyrics.Checked.ToString().ToLower());
             config.Save(ConfigurationSaveMode.Modified, false);
+            m_Restart = true;
 
             plhAdv.Visible = false;
             plhMp3.Visible = true;
@@ -188,6 +194,16 @@ namespace CALRIBEX
             plhMp3.Visible = false;
             plhSync.Visible = true;
             ClientScript.RegisterStartupScript(this.GetType(), "Sync", "Synchronize()", true);
+        }
+
+        protected override void OnUnload(EventArgs e)
+        {
+            base.OnUnload(e);
+            if (m_Restart)
+            {
+                Response.Flush();
+                HttpRuntime.UnloadAppDomain();
+            }
         }
 
         private void Authenticate(int userId, string userName)

@@ -9,7 +9,7 @@ using CALRIBEX.DB.Access;
 
 namespace CALRIBEX.DB
 {
-	public class SqlConsole : CALRIBEX.DB.BasePage
+	public class SqlConsole : CALRIBEX.BasePage
 	{
 		protected HtmlForm form1;
 		protected Label lblError;

@@ -6,7 +6,7 @@ using CALRIBEX.DB;
 
 namespace CALRIBEX.Templates
 {
-    public class album_simple_header : CALRIBEX.DB.BaseUserControl
+    public class album_simple_header : CALRIBEX.BaseUserControl
     {
         protected void Page_Load(object sender, EventArgs e)
         {

@@ -13,7 +13,6 @@ namespace CALRIBEX
     using System.Web.Caching;
 
     using CALRIBEX.DB.Access;
-    using CALRIBEX.DB.Manager.Music;
     using System.Security.Cryptography;
     using CALRIBEX.DB;
     using CALRIBEX.Abstraction;

@@ -13,7 +13,7 @@ namespace CALRIBEX.DB.JSON
 	/// <summary>
 	/// Settings screen that will be called from JavaScript.
 	/// </summary>
-	public class Settings : CALRIBEX.DB.BasePage
+	public class Settings : CALRIBEX.BasePage
 	{
 		protected void Page_Load(object sender, EventArgs e)
 		{

@@ -4,7 +4,7 @@ using System.Web.UI.WebControls;
 
 namespace CALRIBEX.DB
 {
-	public partial class Users : CALRIBEX.DB.BasePage
+	public partial class Users : CALRIBEX.BasePage
 	{
 		protected void Page_Load(object sender, EventArgs e)
 		{

@@ -22,12 +22,16 @@ namespace CALRIBEX.DB.Access
             get { return m_ConnectionString; }
         }
 
+        public SqliteServer(string connectionName) : this(connectionName, true)
+        {
+        }
+
         public SqliteServer(string connectionName, bool openConnection)
         {
             // Initialize m_ConnectionString
             if (ConfigurationManager.ConnectionStrings[connectionName] == null)
             {
-                m_ConnectionString = "data source=" + HttpContext.Current.Server.MapPath("~/db/file/CALRIBEX.db");
+                m_ConnectionString = "data source=" + HttpContext.Current.Server.MapPath("~/DB/File/CALRIBEX.db");
             }
             else
             {

@@ -5,7 +5,7 @@ using Mono.Data.Sqlite;
 
 namespace CALRIBEX.DB.JSON
 {
-	public partial class Bookmarks : CALRIBEX.DB.BasePage
+	public partial class Bookmarks : CALRIBEX.BasePage
 	{
 		protected void Page_Load(object sender, System.EventArgs e)
         {

@@ -1,0 +1,1 @@
+<%@ Application Inherits="CALRIBEX.Global" Language="C#" %>
