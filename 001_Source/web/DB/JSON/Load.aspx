@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="CALRIBEX.DB.JSON.Load" %>
