@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace CALRIBEX.Tests
@@ -25,6 +26,35 @@ namespace CALRIBEX.Tests
             var main = site.Admin.Get("Default.aspx");
             Assert.Contains("DB/Shares.aspx", main);
             Assert.Contains("Setup already completed!", site.Admin.Get("Setup.aspx"));
+        }
+    
+        [Fact]
+        public void SignInTakesOnlyTheRightPassword()
+        {
+            var good = site.SignIn(SiteFixture.AdminName, SiteFixture.AdminPassword);
+            Assert.EndsWith("/Default.aspx", good.Url.AbsolutePath);
+            Assert.DoesNotContain("Wrong user name or password", good.Html);
+
+            Assert.Contains("Wrong user name or password", site.SignIn(SiteFixture.AdminName, "wrong").Html);
+            var empty = site.SignIn(SiteFixture.AdminName, "");
+            Assert.Contains("Wrong user name or password", empty.Html);
+            Assert.EndsWith("/Auth.aspx", empty.Get("Default.aspx") != null ? empty.Url.AbsolutePath : "");
+        }
+
+        [Fact]
+        public void IncrementalSyncAddsNewFilesAndPicksUpChangedTags()
+        {
+            var file = Path.Combine(site.Music, "Sync Test", "Fresh", "01.mp3");
+            Mp3.Write(file, "Sync Test Band", "Fresh", "First Light", "Pop", 1, 2001, 10);
+            Assert.Contains("Sync Finished", site.Admin.Get("DB/Sync.aspx"));
+            Assert.Single(site.Sql("SELECT TrackId FROM tblTrack WHERE TrackName = 'First Light'"));
+
+            Thread.Sleep(1100);
+            using (var tags = TagLib.File.Create(file)) { tags.Tag.Title = "First Dawn"; tags.Save(); }
+            site.Admin.Get("DB/Sync.aspx");
+            Assert.Empty(site.Sql("SELECT TrackId FROM tblTrack WHERE TrackName = 'First Light'"));
+            var track = site.Sql("SELECT TrackFile FROM tblTrack WHERE TrackName = 'First Dawn'").Single();
+            Assert.Equal(file, track["TrackFile"]);
         }
     }
 }

@@ -43,9 +43,6 @@ namespace CALRIBEX
         protected Button btnMusic;
         protected PlaceHolder plhSync;
 
-        // Mono does not restart the application when web.config is saved: restart it once the page is sent
-        private bool m_Restart;
-
         protected void Page_Load(object sender, EventArgs e)
         {
             if (!IsPostBack && !RunSetup())
@@ -83,7 +80,7 @@ namespace CALRIBEX
                 try
                 {
                     config.Save(ConfigurationSaveMode.Modified, false);
-                    m_Restart = true;
+                    MonoConfig.Reload();
                 }
                 catch
                 {
@@ -137,7 +134,7 @@ namespace CALRIBEX
             config.AppSettings.Settings.Remove("lang");
             config.AppSettings.Settings.Add("lang", this.ddlLang.SelectedValue);
             config.Save();
-            m_Restart = true;
+            MonoConfig.Reload();
             config = null;
 
             this.plhLang.Visible = false;
@@ -181,7 +178,7 @@ namespace CALRIBEX
             config.AppSettings.Settings.Add("OutputCacheTime", this.txtOutputCache.Text);
             config.AppSettings.Settings.Add("CacheLyrics", this.cbCacheLyrics.Checked.ToString().ToLower());
             config.Save(ConfigurationSaveMode.Modified, false);
-            m_Restart = true;
+            MonoConfig.Reload();
 
             plhAdv.Visible = false;
             plhMp3.Visible = true;
@@ -194,16 +191,6 @@ namespace CALRIBEX
             plhMp3.Visible = false;
             plhSync.Visible = true;
             ClientScript.RegisterStartupScript(this.GetType(), "Sync", "Synchronize()", true);
-        }
-
-        protected override void OnUnload(EventArgs e)
-        {
-            base.OnUnload(e);
-            if (m_Restart)
-            {
-                Response.Flush();
-                HttpRuntime.UnloadAppDomain();
-            }
         }
 
         private void Authenticate(int userId, string userName)
