@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts the CALRIBEX site on 127.0.0.1: fastcgi-mono-server4 behind nginx.
 # Usage: start.sh [web root] [port] [run folder]
+# Outside services are reached through $http_proxy when it is set (stubs/services/server.py stands in for them).
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 web=$(cd "${1:-$here/web}" && pwd)

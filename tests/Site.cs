@@ -26,7 +26,8 @@ namespace CALRIBEX.Tests
         public string Root => Path.Combine(Work, "web");
         public string Music => Path.Combine(Work, "music");
         public string Run => Path.Combine(Work, "run");
-        public readonly int Port = FreePort();
+        public readonly int Port = FreePort(), ServicesPort = FreePort();
+        Process services;
         public string BaseUrl => "http://127.0.0.1:" + Port + "/";
         public const string AdminName = "admin", AdminPassword = "secret";
         public Browser Admin;
@@ -40,8 +41,11 @@ namespace CALRIBEX.Tests
             Mp3.Write(Path.Combine(Music, "Beatles", "Abbey Road", "02.mp3"), "The Beatles", "Abbey Road", "Something", "Rock", 2, 1969, 12);
             Mp3.Write(Path.Combine(Music, "Miles Davis", "Kind of Blue", "01.mp3"), "Miles Davis", "Kind Of Blue", "So What", "Jazz", 1, 1959, 16);
 
+            services = Process.Start(new ProcessStartInfo("python3", new[] { Path.Combine(Repo, "stubs", "services", "server.py"), ServicesPort.ToString() }) { RedirectStandardError = true });
+            services.BeginErrorReadLine();
             var start = new ProcessStartInfo("bash", new[] { Path.Combine(Repo, "001_Source", "start.sh"), Root, Port.ToString(), Run })
             { RedirectStandardOutput = true, UseShellExecute = false };
+            start.Environment["http_proxy"] = start.Environment["HTTP_PROXY"] = "http://127.0.0.1:" + ServicesPort;
             using (var p = Process.Start(start)) { p.StandardOutput.ReadToEnd(); p.WaitForExit(); }
 
             Admin = new Browser(BaseUrl);
@@ -94,6 +98,7 @@ namespace CALRIBEX.Tests
             {
                 try { Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(Run, pid)).Trim())).Kill(true); } catch { }
             }
+            try { services.Kill(); } catch { }
             try { Directory.Delete(Work, true); } catch { }
         }
 

@@ -40,7 +40,7 @@ public class Flickr : System.Web.UI.Page {
 			}
 		} // for
 
-		if( s.PhotoCollection.Length > 0 ) {
+		if( t[t.Length - 1] == ',' ) {
 			t.Remove( t.Length - 1, 1 );
 		} // if
 		t.Append( "]}" );

@@ -114,7 +114,7 @@ namespace CALRIBEX.DB.JSON
 						{
 							// update value
 							string wikiData = DateTime.Now.AddDays(7).Ticks.ToString() + "|" + result;
-							db.Execute("UPDATE tblArtist SET ArtistWiki = '{0}' WHERE ArtistName = '{1}'", wikiData.Replace("'", "''"), (artistName ?? "").Replace("'", "''"));
+							db.Execute("UPDATE tblArtist SET ArtistWiki = '{0}' WHERE ArtistName = '{1}'", wikiData, (artistName ?? "").Replace("'", "''"));
 						}
 					}
 

@@ -75,7 +75,7 @@ namespace CALRIBEX.DB.JSON
 				{
 					if (id > 0 && Boolean.Parse(System.Configuration.ConfigurationManager.AppSettings["CacheLyrics"]))
 					{
-						MOMDB.SaveLyrics(id, lyrics.Replace("<br/>", "\n"));
+						MOMDB.SaveLyrics(id, lyrics.Replace("<br/>", "\n").Replace("\\\"", "\""));
 					}
 				}
 			}
