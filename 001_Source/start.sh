@@ -2,6 +2,7 @@
 # Starts the CALRIBEX site on 127.0.0.1: fastcgi-mono-server4 behind nginx.
 # Usage: start.sh [web root] [port] [run folder]
 # Mono restarts the site when it sees web.config change; the site reloads saved settings itself (MonoConfig).
+# Outside services are reached through $http_proxy when it is set (stubs/services/server.py stands in for them).
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 web=$(cd "${1:-$here/web}" && pwd)
