@@ -4,6 +4,7 @@
 <head runat="server">
     <title>CALRIBEX</title>
     <link id="themeCss" rel="stylesheet" type="text/css" href="Css/themes/<%# CALRIBEXTheme %>.css" />
+    <script type="text/javascript" src="Scripts/CALRIBEX.js"></script>
 </head>
 <body class="<%# ListMode %>">
 <form id="form1" runat="server">
