@@ -173,7 +173,7 @@ namespace CALRIBEX
                     rptCommon.ItemTemplate = LoadTemplate("~/Templates/track_block.ascx");
 
                     if (!IsPostBack)
-                        BindHistory(DateTime.Now, "m");
+                        BindHistory(new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1), "m");
                     break;
             }
 
