@@ -516,7 +516,7 @@ namespace CALRIBEX.DB
 					}
 					else
 					{
-						sqlQuery = AppendWhereStatement(sqlQuery, sql.ToSqliteCommandString("tblTrack.TrackName LIKE '%{0}%' OR tblArtist.ArtistName LIKE '%{0}%' OR tblTrack.TrackArtist LIKE '%{0}%'", false, query));
+						sqlQuery = AppendWhereStatement(sqlQuery, sql.ToSqliteCommandString("(tblTrack.TrackName LIKE '%{0}%' OR tblArtist.ArtistName LIKE '%{0}%' OR tblTrack.TrackArtist LIKE '%{0}%')", false, query));
 					}
 											
 				}	
