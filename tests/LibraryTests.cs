@@ -141,7 +141,7 @@ namespace CALRIBEX.Tests
         }
 
         [Fact]
-        public void SimpleListModeIsCachedApartFromFull()
+        public void SimpleListModeShowsRowsApartFromFull()
         {
             site.Admin.Get("Browse.aspx?t=artist");
             var b = site.SignIn(SiteFixture.AdminName, SiteFixture.AdminPassword);
@@ -192,7 +192,8 @@ namespace CALRIBEX.Tests
             var load = site.Admin.Get("Load.aspx?id=" + AlbumId("Hundred Songs"));
             var src = WebUtility.HtmlDecode(Regex.Match(load, "src=\"(Utility/ScaledImage.ashx[^\"]*)\"").Groups[1].Value);
             Assert.Equal("Utility/ScaledImage.ashx?cover=Images/case.jpg&size=150", src);
-            var jpeg = site.Admin.GetBytes(src.Replace("150", "80"), out var response);
+            // a cover that no file holds is the case placeholder (8 x 7) scaled to the size asked for
+            var jpeg = site.Admin.GetBytes("Utility/ScaledImage.ashx?cover=DB/Cache/Covers/0.jpg&size=80", out var response);
             Assert.Equal("image/jpeg", response.Content.Headers.ContentType.MediaType);
             int sof = Enumerable.Range(0, jpeg.Length - 8).First(i => jpeg[i] == 0xFF && jpeg[i + 1] == 0xC0);
             Assert.Equal(70, jpeg[sof + 5] * 256 + jpeg[sof + 6]);
