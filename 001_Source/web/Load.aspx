@@ -20,6 +20,7 @@
         </tr>
     </ItemTemplate></asp:Repeater>
     </table>
+    <input type="button" value="Play" onclick="parent.CALRIBEX.PlayChecked(document);" />
 </form>
 </body>
 </html>
