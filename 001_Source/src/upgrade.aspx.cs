@@ -17,6 +17,9 @@ namespace CALRIBEX
 {
 	public class Upgrade : System.Web.UI.Page
 	{
+		// Mono does not restart the application when web.config is saved: restart it once the page is sent
+		private bool m_Restart;
+
 		protected void Page_Load(object sender, EventArgs e)
 		{
 			string currentVersion = "1.0";
@@ -95,6 +98,7 @@ namespace CALRIBEX
 					try
 					{
 						webConfig.Save();
+						m_Restart = true;
 					}
 					catch
 					{
@@ -260,6 +264,7 @@ namespace CALRIBEX
             try
             {
                 webConfig.Save();
+                m_Restart = true;
             }
             catch
             {
@@ -268,6 +273,16 @@ namespace CALRIBEX
             }
 
 			Response.Write("Upgrade complete</body></html>");
+		}
+
+		protected override void OnUnload(EventArgs e)
+		{
+			base.OnUnload(e);
+			if (m_Restart)
+			{
+				Response.Flush();
+				HttpRuntime.UnloadAppDomain();
+			}
 		}
 	}
 }

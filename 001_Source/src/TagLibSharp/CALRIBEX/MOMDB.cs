@@ -700,8 +700,8 @@ namespace CALRIBEX.DB
 				{
 					cryptoSalt = "";
 					crypto = GetSaltedPassword(user.Password, null, out cryptoSalt);
-					sql.Execute("UPDATE tblUser SET UserName = '{0}', UserPasswordCrypt = '{1}', IsAdmin = {2} WHERE UserId = {3}", 
-					            user.Username, crypto, user.IsAdmin, user.Id);
+					sql.Execute("UPDATE tblUser SET UserName = '{0}', UserPasswordCrypt = '{1}', UserSalt = '{4}', IsAdmin = {2} WHERE UserId = {3}", 
+					            user.Username, crypto, user.IsAdmin, user.Id, cryptoSalt);
 				}
 			}
 			return userId;
