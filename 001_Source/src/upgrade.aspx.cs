@@ -95,6 +95,7 @@ namespace CALRIBEX
 					try
 					{
 						webConfig.Save();
+						MonoConfig.Reload();
 					}
 					catch
 					{
@@ -260,6 +261,7 @@ namespace CALRIBEX
             try
             {
                 webConfig.Save();
+                MonoConfig.Reload();
             }
             catch
             {
