@@ -78,7 +78,7 @@ namespace CALRIBEX.Tests
             b.Submit("btnAdd", "txtUsername", "carol4", "txtPassword", "c-one");
             var carol = site.SignIn("carol4", "c-one");
             Assert.True(SignedIn(carol));
-            foreach (var page in new[] { "DB/Shares.aspx", "DB/Users.aspx", "DB/SqlConsole.aspx" })
+            foreach (var page in new[] { "DB/Shares.aspx", "DB/Users.aspx", "DB/SqlConsole.aspx", "DB/Sync.aspx" })
                 Assert.Contains("Unauthorized!", carol.Get(page));
 
             Click(b, ">carol4<", "Edit");

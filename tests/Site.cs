@@ -35,6 +35,12 @@ namespace CALRIBEX.Tests
 
         public SiteFixture()
         {
+            try { Start(); }
+            catch { Dispose(); throw; }
+        }
+
+        void Start()
+        {
             CopyDir(Path.Combine(Repo, "001_Source", "web"), Root);
             File.Delete(Path.Combine(Root, "DB", "File", "CALRIBEX.db"));
             Mp3.Write(Path.Combine(Music, "Beatles", "Abbey Road", "01.mp3"), "The Beatles", "Abbey Road", "Come Together", "Rock", 1, 1969, 20);
@@ -52,11 +58,12 @@ namespace CALRIBEX.Tests
             var deadline = DateTime.Now.AddSeconds(120);
             while (true)
             {
-                try { if (Admin.Get("Setup.aspx").Contains("ddlLang")) break; }
+                try { if (Admin.Get("Auth.aspx").Contains("txtUser")) break; }
                 catch (HttpRequestException) { }
                 if (DateTime.Now > deadline) throw new Exception("site did not start: " + File.ReadAllText(Path.Combine(Run, "mono.log")));
                 System.Threading.Thread.Sleep(500);
             }
+            Admin.Get("Setup.aspx");
             Admin.Submit("btnLang", "ddlLang", "en-US");
             Admin.Submit("btnUser", "txtUsername", AdminName, "txtPassword", AdminPassword);
             Admin.Submit("btnAdv", "cbShareSwitching", "on", "cbFileCheck", "on");

@@ -54,7 +54,7 @@ namespace CALRIBEX.DB.JSON
 					string result = null;
 					using (CALRIBEX.DB.Access.SqliteServer db = new CALRIBEX.DB.Access.SqliteServer("Default", true))
 					{
-						using (Mono.Data.Sqlite.SqliteDataReader rdr = db.GetDataReader("SELECT ArtistWiki FROM tblArtist WHERE ArtistName = '{0}'", (artistName ?? "").Replace("'", "''")))
+						using (Mono.Data.Sqlite.SqliteDataReader rdr = db.GetDataReader("SELECT ArtistWiki FROM tblArtist WHERE ArtistName = '{0}'", artistName ?? ""))
 						{
 							if (rdr.Read())
 							{
@@ -114,7 +114,7 @@ namespace CALRIBEX.DB.JSON
 						{
 							// update value
 							string wikiData = DateTime.Now.AddDays(7).Ticks.ToString() + "|" + result;
-							db.Execute("UPDATE tblArtist SET ArtistWiki = '{0}' WHERE ArtistName = '{1}'", wikiData, (artistName ?? "").Replace("'", "''"));
+							db.Execute("UPDATE tblArtist SET ArtistWiki = '{0}' WHERE ArtistName = '{1}'", wikiData, artistName ?? "");
 						}
 					}
 
