@@ -28,7 +28,7 @@ namespace CALRIBEX.DB
                         {
                             while (reader.Read())
                             {
-                                trackOutput.Append("<ENTRY><REF HREF = \"http://media.example/db/play.ashx?id=" + reader["TrackId"].ToString() + "\" /></ENTRY>");
+                                trackOutput.Append("<ENTRY><REF HREF = \"" + context.Request.Url.GetLeftPart(UriPartial.Path) + "?id=" + reader["TrackId"].ToString() + "\" /></ENTRY>");
                             }
                         }
                         trackOutput.Append("</ASX>");
