@@ -14,7 +14,6 @@ namespace CALRIBEX.Tests
     public class PlaybackTests
     {
         readonly SiteFixture site;
-        static bool ownSynced;
         public PlaybackTests(SiteFixture site) { this.site = site; }
 
         string Id(string track) => site.Sql("SELECT TrackId FROM tblTrack WHERE TrackName = '" + track + "'").Single()["TrackId"].ToString();
@@ -23,19 +22,17 @@ namespace CALRIBEX.Tests
         object Cell(string query) => site.Sql(query).Single().Values.First();
         JsonElement Json(Browser b, string url) => JsonDocument.Parse(b.Get(url)).RootElement;
 
-        /// <summary>This test class's own artist, album (with a cover) and two tracks, for the actions that change them.</summary>
+        /// <summary>This test class's own artist, album (with a cover) and two tracks, for the actions that change them;
+        /// their files lie outside the synced share so that no sync touches them.</summary>
         void OwnTracks()
         {
-            if (ownSynced) return;
-            var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
-            foreach (var (file, title, n, sec) in new[] { ("01.mp3", "Issue5 Song", 1u, 10), ("02.mp3", "Issue5 Tune", 2u, 8) })
-            {
-                var path = Path.Combine(site.Music, "Issue5", file);
-                Mp3.Write(path, "Issue5 Band", "Issue5 Album", title, "Pop", n, 2001, sec);
-                using (var f = TagLib.File.Create(path)) { f.Tag.Pictures = new TagLib.IPicture[] { new TagLib.Picture(new TagLib.ByteVector(png)) }; f.Save(); }
-            }
-            site.Admin.Get("DB/Sync.aspx");
-            ownSynced = true;
+            if (site.Sql("SELECT ArtistId FROM tblArtist WHERE ArtistName = 'Issue5 Band'").Any()) return;
+            var file = Path.Combine(site.Work, "issue5", "song.mp3");
+            Mp3.Write(file, "Issue5 Band", "Issue5 Album", "Issue5 Song", "Pop", 1, 2001, 10);
+            site.Sql("INSERT INTO tblArtist(ArtistName, ArtistGenre) VALUES('Issue5 Band', 'Pop')");
+            site.Sql("INSERT INTO tblAlbum(ArtistId, AlbumName, AlbumReleaseYear, AlbumHasCover) SELECT ArtistId, 'Issue5 Album', 2001, 1 FROM tblArtist WHERE ArtistName = 'Issue5 Band'");
+            site.Sql("INSERT INTO tblTrack(ShareId, ArtistId, AlbumId, TrackNumber, TrackName, TrackFile, TrackDuration) SELECT t.ShareId, a.ArtistId, a.AlbumId, n, name, '" + file + "', d"
+                + " FROM tblAlbum a, tblTrack t, (SELECT 1 n, 'Issue5 Song' name, 10 d UNION SELECT 2, 'Issue5 Tune', 8) WHERE a.AlbumName = 'Issue5 Album' AND t.TrackName = 'Come Together'");
         }
 
         /// <summary>A second, plain user (same password as the admin).</summary>
@@ -157,15 +154,15 @@ namespace CALRIBEX.Tests
             string come = Id("Come Together"), some = Id("Something"), what = Id("So What");
             string tracks(string list) => string.Join(",", site.Sql("SELECT TrackId FROM tblPlaylistTrack WHERE PlaylistId = " + list + " ORDER BY rowid").Select(r => r["TrackId"].ToString()));
 
-            var id = Json(site.Admin, "DB/JSON/Playlist.aspx?a=save&n=Issue5 List&s=false&tid=" + come + "," + some).GetProperty("id").GetInt32().ToString();
+            var id = Json(site.Admin, "DB/JSON/Playlist.aspx?a=save&n=" + Uri.EscapeDataString("Issue5's List") + "&s=false&tid=" + come + "," + some).GetProperty("id").GetInt32().ToString();
             Assert.Equal(come + "," + some, tracks(id));
             Assert.Equal(id, Json(site.Admin, "DB/JSON/Playlist.aspx?a=save&id=" + id + "&n=Issue5 List&s=false&tid=" + what).GetProperty("id").GetInt32().ToString());
             Assert.Equal(what, tracks(id));
 
             var mine = Json(site.Admin, "DB/JSON/Playlist.aspx?a=get").GetProperty("result").EnumerateArray().Single(p => p.GetProperty("id").GetInt32().ToString() == id);
-            Assert.Equal("Issue5 List", mine.GetProperty("name").GetString());
+            Assert.Equal("Issue5's List", mine.GetProperty("name").GetString());
             Assert.False(mine.GetProperty("shared").GetBoolean());
-            Assert.DoesNotContain("Issue5 List", User5().Get("DB/JSON/Playlist.aspx?a=get"));
+            Assert.DoesNotContain("Issue5's List", User5().Get("DB/JSON/Playlist.aspx?a=get"));
 
             var loaded = Json(site.Admin, "DB/JSON/Playlist.aspx?a=load&id=" + id).GetProperty("result").EnumerateArray().Single();
             Assert.Equal("So What", loaded.GetProperty("name").GetString());
@@ -191,24 +188,54 @@ namespace CALRIBEX.Tests
         }
 
         [Fact]
+        public void SharedPollDropsOldEntriesOnlyWhenSetToTime()
+        {
+            OwnTracks();
+            string id = Id("Issue5 Tune"), cfg = Path.Combine(site.Root, "Web.config"), text = File.ReadAllText(cfg);
+            bool OldOneDropped()
+            {
+                site.Admin.Get("DB/JSON/Playlist.aspx?a=sharedpoll&q=" + Uri.EscapeDataString("New|" + id + "|Issue5 Tune|" + AlbumId("Issue5 Album") + "|" + ArtistId("Issue5 Band") + "|Issue5 Band"));
+                site.Sql("UPDATE tblPlaylistShared SET DateAdded = '2000-01-01 00:00:00' WHERE TrackId = " + id);
+                site.Admin.Get("DB/JSON/Playlist.aspx?a=sharedpoll");
+                bool dropped = !site.Sql("SELECT TrackId FROM tblPlaylistShared WHERE TrackId = " + id).Any();
+                site.Admin.Get("DB/JSON/Playlist.aspx?a=sharedpoll&q=" + Uri.EscapeDataString("Removed|" + id));
+                return dropped;
+            }
+            bool Within30s(Func<bool> done) { for (int i = 0; i < 30 && !done(); i++) System.Threading.Thread.Sleep(1000); return done(); }
+
+            Assert.False(OldOneDropped());
+            try
+            {
+                // Mono restarts the application when it sees Web.config change
+                File.WriteAllText(cfg, text.Replace("key=\"SharedRemoveTrack\" value=\"Played\"", "key=\"SharedRemoveTrack\" value=\"Time\""));
+                Assert.True(Within30s(OldOneDropped));
+            }
+            finally
+            {
+                File.WriteAllText(cfg, text);
+                Assert.True(Within30s(() => !OldOneDropped()));
+            }
+        }
+
+        [Fact]
         public void BookmarksAreAddedListedAndDeletedByTheirOwnerOnly()
         {
-            var list = site.Admin.Get("DB/JSON/Bookmarks.aspx?a=add&u=" + Uri.EscapeDataString("media.example/issue5") + "&n=Issue5 Mark&c=2");
-            Assert.Contains("Name:'Issue5 Mark',Url:'http://media.example/issue5'", list);
+            var list = site.Admin.Get("DB/JSON/Bookmarks.aspx?a=add&u=" + Uri.EscapeDataString("media.example/issue5") + "&n=" + Uri.EscapeDataString("Issue5's Mark") + "&c=2");
+            Assert.Contains("Name:'Issue5\\'s Mark',Url:'http://media.example/issue5'", list);
             Assert.Contains("Url:'https://media.example/kept'", site.Admin.Get("DB/JSON/Bookmarks.aspx?a=add&u=" + Uri.EscapeDataString("https://media.example/kept") + "&n=Issue5 Kept&c=2"));
-            var id = Cell("SELECT BookmarkId FROM tblBookmark WHERE BookmarkName = 'Issue5 Mark'").ToString();
+            var id = Cell("SELECT BookmarkId FROM tblBookmark WHERE BookmarkName = 'Issue5''s Mark'").ToString();
 
             var other = User5();
-            Assert.DoesNotContain("Issue5 Mark", other.Get("DB/JSON/Bookmarks.aspx?a=delete&id=" + id));
-            Assert.Contains("Issue5 Mark", site.Admin.Get("DB/JSON/Bookmarks.aspx"));
-            Assert.DoesNotContain("Issue5 Mark", site.Admin.Get("DB/JSON/Bookmarks.aspx?a=delete&id=" + id));
+            Assert.DoesNotContain("Issue5\\'s Mark", other.Get("DB/JSON/Bookmarks.aspx?a=delete&id=" + id));
+            Assert.Contains("Issue5\\'s Mark", site.Admin.Get("DB/JSON/Bookmarks.aspx"));
+            Assert.DoesNotContain("Issue5\\'s Mark", site.Admin.Get("DB/JSON/Bookmarks.aspx?a=delete&id=" + id));
         }
 
         [Fact]
         public void SettingsSaveLastFmEncryptedAndSignInReadsItBack()
         {
             var user = User5();
-            user.Get("DB/JSON/Settings.aspx?a=save&LastFmUser=issue5fm&LastFmPassword=" + Uri.EscapeDataString(" pass|word ") + "&LastFmEnabled=true");
+            user.Get("DB/JSON/Settings.aspx?a=save&LastFmUser=o'issue5&LastFmPassword=" + Uri.EscapeDataString(" pass|word ") + "&LastFmEnabled=true");
             var stored = Cell("SELECT LastFmPasswordCrypt FROM tblUser WHERE UserName = 'issue5user'").ToString();
             var config = File.ReadAllText(Path.Combine(site.Root, "Web.config"));
             string Setting(string key) => Regex.Match(config, "key=\"" + key + "\" value=\"([^\"]*)\"").Groups[1].Value;
@@ -220,7 +247,7 @@ namespace CALRIBEX.Tests
             }
 
             var load = Json(user, "DB/JSON/Settings.aspx?a=load");
-            Assert.Equal("issue5fm", load.GetProperty("LastFmUser").GetString());
+            Assert.Equal("o'issue5", load.GetProperty("LastFmUser").GetString());
             Assert.Equal("", load.GetProperty("LastFmPassword").GetString());
             Assert.True(load.GetProperty("LastFmEnabled").GetBoolean());
 

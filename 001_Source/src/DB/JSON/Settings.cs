@@ -61,7 +61,7 @@ namespace CALRIBEX.DB.JSON
 						if (encryptedPassword != null)
 						{
 							db.Execute("UPDATE tblUser SET LastFmUser = '{0}', LastFmPasswordCrypt = '{1}', LastFmEnabled = {2} WHERE UserId = {3}", 
-								(Request.QueryString["LastFmUser"] ?? "").Replace("'", "''"), 
+								(Request.QueryString["LastFmUser"] ?? ""), 
 								encryptedPassword, 
 								Convert.ToBoolean(Request.QueryString["LastFmEnabled"]), 
 								UserId);
@@ -69,7 +69,7 @@ namespace CALRIBEX.DB.JSON
 						else
 						{
 							db.Execute("UPDATE tblUser SET LastFmUser = '{0}', LastFmEnabled = {1} WHERE UserId = {2}", 
-								(Request.QueryString["LastFmUser"] ?? "").Replace("'", "''"), 
+								(Request.QueryString["LastFmUser"] ?? ""), 
 								Convert.ToBoolean(Request.QueryString["LastFmEnabled"]), 
 								UserId);
 						}
@@ -81,7 +81,7 @@ namespace CALRIBEX.DB.JSON
 				case "settheme":
 					using (CALRIBEX.DB.Access.SqliteServer db = new CALRIBEX.DB.Access.SqliteServer("Default", true))
 					{
-						db.Execute("UPDATE tblUser SET Theme = '{0}' WHERE UserId = {1}", (Request.QueryString["t"] ?? "").Replace("'", "''"), UserId);
+						db.Execute("UPDATE tblUser SET Theme = '{0}' WHERE UserId = {1}", (Request.QueryString["t"] ?? ""), UserId);
 					}
 					sb.Append("}");
 					break;

@@ -26,7 +26,7 @@ namespace CALRIBEX.DB.JSON
                             bookmarkUrl = "http://" + bookmarkUrl;
                         }
 
-                        server.Execute("INSERT INTO tblBookmark(UserId, BookmarkUrl, BookmarkName, BookmarkCategory) VALUES({0}, '{1}', '{2}', {3})", UserId, bookmarkUrl.Replace("'", "''"), (bookmarkName ?? "").Replace("'", "''"), bookmarkCategory);
+                        server.Execute("INSERT INTO tblBookmark(UserId, BookmarkUrl, BookmarkName, BookmarkCategory) VALUES({0}, '{1}', '{2}', {3})", UserId, bookmarkUrl, (bookmarkName ?? ""), bookmarkCategory);
                         break;
                     case "delete":
                         server.Execute("DELETE FROM tblBookmark WHERE BookmarkId = {0} AND UserId = {1}", int.Parse(Request.QueryString["id"]), UserId);

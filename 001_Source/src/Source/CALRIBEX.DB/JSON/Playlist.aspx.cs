@@ -25,7 +25,7 @@ namespace CALRIBEX.DB.JSON
                     {
                         if (id == 0)
                         {
-                            id = server.Execute("INSERT INTO tblPlaylist(UserId, PlaylistName, PlaylistShared) VALUES({0}, '{1}', {2});SELECT last_insert_rowid()", this.UserId, (name ?? "").Replace("'", "''"), shared);
+                            id = server.Execute("INSERT INTO tblPlaylist(UserId, PlaylistName, PlaylistShared) VALUES({0}, '{1}', {2});SELECT last_insert_rowid()", this.UserId, (name ?? ""), shared);
                         }
                         server.Execute("DELETE FROM tblPlaylistTrack WHERE PlaylistId = {0}", id);
                         System.Text.StringBuilder sb = new System.Text.StringBuilder("BEGIN TRANSACTION;");
