@@ -201,12 +201,12 @@ namespace CALRIBEX.Tests
                 site.Admin.Get("DB/JSON/Playlist.aspx?a=sharedpoll&q=" + Uri.EscapeDataString("Removed|" + id));
                 return dropped;
             }
-            bool Within30s(Func<bool> done) { for (int i = 0; i < 30 && !done(); i++) System.Threading.Thread.Sleep(1000); return done(); }
+            // Mono restarts the application when it sees Web.config change: let it do so between requests
+            bool Within30s(Func<bool> done) { System.Threading.Thread.Sleep(3000); for (int i = 0; i < 30 && !done(); i++) System.Threading.Thread.Sleep(1000); return done(); }
 
             Assert.False(OldOneDropped());
             try
             {
-                // Mono restarts the application when it sees Web.config change
                 File.WriteAllText(cfg, text.Replace("key=\"SharedRemoveTrack\" value=\"Played\"", "key=\"SharedRemoveTrack\" value=\"Time\""));
                 Assert.True(Within30s(OldOneDropped));
             }
