@@ -10,7 +10,7 @@ port=${2:-8080}
 run=${3:-$(mktemp -d /tmp/calribex.XXXXXX)}
 mkdir -p "$run"
 sed -e "s|@WEB@|$web|g" -e "s|@PORT@|$port|g" -e "s|@RUN@|$run|g" "$here/nginx.conf" > "$run/nginx.conf"
-MONO_MANAGED_WATCHER=disabled fastcgi-mono-server4 /applications=/:"$web" /socket=unix:"$run/fcgi.sock" > "$run/mono.log" 2>&1 &
+fastcgi-mono-server4 /applications=/:"$web" /socket=unix:"$run/fcgi.sock" > "$run/mono.log" 2>&1 &
 echo $! > "$run/mono.pid"
 nginx -c "$run/nginx.conf" -p "$run" 2> "$run/nginx-start.log"
 echo "CALRIBEX: http://127.0.0.1:$port/ (a new site starts at http://127.0.0.1:$port/Setup.aspx)"

@@ -191,30 +191,20 @@ namespace CALRIBEX.Tests
         public void SharedPollDropsOldEntriesOnlyWhenSetToTime()
         {
             OwnTracks();
-            string id = Id("Issue5 Tune"), cfg = Path.Combine(site.Root, "Web.config"), text = File.ReadAllText(cfg);
-            bool OldOneDropped()
+            string id = Id("Issue5 Tune"), add = Uri.EscapeDataString("New|" + id + "|Issue5 Tune|" + AlbumId("Issue5 Album") + "|" + ArtistId("Issue5 Band") + "|Issue5 Band");
+            bool OldOneDropped(SiteFixture s)
             {
-                site.Admin.Get("DB/JSON/Playlist.aspx?a=sharedpoll&q=" + Uri.EscapeDataString("New|" + id + "|Issue5 Tune|" + AlbumId("Issue5 Album") + "|" + ArtistId("Issue5 Band") + "|Issue5 Band"));
-                site.Sql("UPDATE tblPlaylistShared SET DateAdded = '2000-01-01 00:00:00' WHERE TrackId = " + id);
-                site.Admin.Get("DB/JSON/Playlist.aspx?a=sharedpoll");
-                bool dropped = !site.Sql("SELECT TrackId FROM tblPlaylistShared WHERE TrackId = " + id).Any();
-                site.Admin.Get("DB/JSON/Playlist.aspx?a=sharedpoll&q=" + Uri.EscapeDataString("Removed|" + id));
+                s.Admin.Get("DB/JSON/Playlist.aspx?a=sharedpoll&q=" + add);
+                s.Sql("UPDATE tblPlaylistShared SET DateAdded = '2000-01-01 00:00:00' WHERE TrackId = " + id);
+                s.Admin.Get("DB/JSON/Playlist.aspx?a=sharedpoll");
+                bool dropped = !s.Sql("SELECT TrackId FROM tblPlaylistShared WHERE TrackId = " + id).Any();
+                s.Admin.Get("DB/JSON/Playlist.aspx?a=sharedpoll&q=" + Uri.EscapeDataString("Removed|" + id));
                 return dropped;
             }
-            // Mono restarts the application when it sees Web.config change: let it do so between requests
-            bool Within30s(Func<bool> done) { System.Threading.Thread.Sleep(3000); for (int i = 0; i < 30 && !done(); i++) System.Threading.Thread.Sleep(1000); return done(); }
 
-            Assert.False(OldOneDropped());
-            try
-            {
-                File.WriteAllText(cfg, text.Replace("key=\"SharedRemoveTrack\" value=\"Played\"", "key=\"SharedRemoveTrack\" value=\"Time\""));
-                Assert.True(Within30s(OldOneDropped));
-            }
-            finally
-            {
-                File.WriteAllText(cfg, text);
-                Assert.True(Within30s(() => !OldOneDropped()));
-            }
+            Assert.False(OldOneDropped(site));
+            using (var timed = SiteFixture.Copy(site, config => config.Replace("key=\"SharedRemoveTrack\" value=\"Played\"", "key=\"SharedRemoveTrack\" value=\"Time\"")))
+                Assert.True(OldOneDropped(timed));
         }
 
         [Fact]

@@ -49,6 +49,34 @@ namespace CALRIBEX.Tests
 
             services = Process.Start(new ProcessStartInfo("python3", new[] { Path.Combine(Repo, "stubs", "services", "server.py"), ServicesPort.ToString() }) { RedirectStandardError = true });
             services.BeginErrorReadLine();
+            Launch();
+            Admin.Get("Setup.aspx");
+            Admin.Submit("btnLang", "ddlLang", "en-US");
+            Admin.Submit("btnUser", "txtUsername", AdminName, "txtPassword", AdminPassword);
+            Admin.Submit("btnAdv", "cbShareSwitching", "on", "cbFileCheck", "on");
+            Admin.Submit("btnMusic", "txtShareName", "Music", "txtPath", Music);
+            SetupSyncPage = Admin.Html;
+            Admin.Get("DB/Sync.aspx?a=Full");
+        }
+
+        /// <summary>A second site: a copy of this one's web root, its database included, with its Web.config changed by edit.</summary>
+        public static SiteFixture Copy(SiteFixture original, Func<string, string> edit) => new SiteFixture(original, edit);
+
+        SiteFixture(SiteFixture original, Func<string, string> edit)
+        {
+            try
+            {
+                CopyDir(original.Root, Root);
+                var config = Path.Combine(Root, "Web.config");
+                File.WriteAllText(config, edit(File.ReadAllText(config).Replace(original.Root, Root)));
+                Launch();
+                Admin = SignIn(AdminName, AdminPassword);
+            }
+            catch { Dispose(); throw; }
+        }
+
+        void Launch()
+        {
             var start = new ProcessStartInfo("bash", new[] { Path.Combine(Repo, "001_Source", "start.sh"), Root, Port.ToString(), Run })
             { RedirectStandardOutput = true, UseShellExecute = false };
             start.Environment["http_proxy"] = start.Environment["HTTP_PROXY"] = "http://127.0.0.1:" + ServicesPort;
@@ -63,13 +91,6 @@ namespace CALRIBEX.Tests
                 if (DateTime.Now > deadline) throw new Exception("site did not start: " + File.ReadAllText(Path.Combine(Run, "mono.log")));
                 System.Threading.Thread.Sleep(500);
             }
-            Admin.Get("Setup.aspx");
-            Admin.Submit("btnLang", "ddlLang", "en-US");
-            Admin.Submit("btnUser", "txtUsername", AdminName, "txtPassword", AdminPassword);
-            Admin.Submit("btnAdv", "cbShareSwitching", "on", "cbFileCheck", "on");
-            Admin.Submit("btnMusic", "txtShareName", "Music", "txtPath", Music);
-            SetupSyncPage = Admin.Html;
-            Admin.Get("DB/Sync.aspx?a=Full");
         }
 
         public Browser SignIn(string user, string password)
@@ -105,7 +126,7 @@ namespace CALRIBEX.Tests
             {
                 try { Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(Run, pid)).Trim())).Kill(true); } catch { }
             }
-            try { services.Kill(); } catch { }
+            try { services?.Kill(); } catch { }
             try { Directory.Delete(Work, true); } catch { }
         }
 
