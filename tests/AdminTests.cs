@@ -1,9 +1,7 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace CALRIBEX.Tests
@@ -22,6 +20,7 @@ namespace CALRIBEX.Tests
             return b.PostBack(m.Groups[1].Value, m.Groups[2].Value, fields);
         }
         static string[] Inputs(string row, string type) => Regex.Matches(row, "<input[^>]*>").Cast<Match>().Where(m => m.Value.Contains("type=\"" + type + "\"")).Select(m => Regex.Match(m.Value, "name=\"([^\"]*)\"").Groups[1].Value).ToArray();
+        static object Scalar(SiteFixture s, string sql) => s.Sql(sql).Single().Values.Single();
         static bool SignedIn(Browser b) => !b.Url.AbsolutePath.EndsWith("Auth.aspx");
 
         [Fact]
@@ -118,17 +117,18 @@ namespace CALRIBEX.Tests
         [Fact]
         public void UpgradeFrom110AddsLyricsAndSettings()
         {
-            var settings = Regex.Match(File.ReadAllText(Path.Combine(site.Root, "Web.config")), "<appSettings>(.*)</appSettings>", RegexOptions.Singleline).Groups[1].Value;
-            settings = Regex.Replace(settings, "<add key=\"CacheLyrics\"[^>]*>", "");
-            settings = Regex.Replace(settings, "(key=\"CurrentVersion\" value=)\"[^\"]*\"", "$1\"1.1.0\"");
-            using (var old = new OldSite(site, settings, "ALTER TABLE tblTrack DROP COLUMN TrackLyric"))
+            using (var old = SiteFixture.Copy(site.Root, s =>
             {
-                Assert.Contains("Found version 1.1.0 of M.O.M<br/>Upgrade complete", old.Browser.Get("Upgrade.aspx"));
-                Assert.Equal(1L, old.Sql("SELECT COUNT(*) FROM pragma_table_info('tblTrack') WHERE name = 'TrackLyric'"));
+                s.Sql("ALTER TABLE tblTrack DROP COLUMN TrackLyric");
+                s.EditConfig(config => Regex.Replace(Regex.Replace(config, "<add key=\"CacheLyrics\"[^>]*>", ""), "(key=\"CurrentVersion\" value=)\"[^\"]*\"", "$1\"1.1.0\""));
+            }))
+            {
+                Assert.Contains("Found version 1.1.0 of M.O.M<br/>Upgrade complete", old.Admin.Get("Upgrade.aspx"));
+                Assert.Equal(1L, Scalar(old, "SELECT COUNT(*) FROM pragma_table_info('tblTrack') WHERE name = 'TrackLyric'"));
                 var config = File.ReadAllText(Path.Combine(old.Root, "Web.config"));
                 Assert.Matches("key=\"CacheLyrics\" value=\"true\"", config);
                 Assert.Matches("key=\"CurrentVersion\" value=\"1.1.1.0\"", config);
-                Assert.Contains("Found version 1.1.1.0", old.Browser.Get("Upgrade.aspx"));
+                Assert.Contains("Found version 1.1.1.0", old.Admin.Get("Upgrade.aspx"));
                 Assert.True(SignedIn(old.SignIn(SiteFixture.AdminName, SiteFixture.AdminPassword)));
             }
         }
@@ -136,7 +136,7 @@ namespace CALRIBEX.Tests
         [Fact]
         public void UpgradeFrom10MovesSettingsSharesAndPasswordsAndKeepsTheLastAdmin()
         {
-            using (var old = new OldSite(site, "<add key=\"lang\" value=\"en-US\" />", @"
+            using (var old = SiteFixture.Copy(Path.Combine(SiteFixture.Repo, "001_Source", "web"), s => { File.Delete(Path.Combine(s.Root, "DB", "File", "CALRIBEX.db")); s.Sql(@"
                 CREATE TABLE tblArtist(ArtistId INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL, ArtistName TEXT COLLATE NOCASE NOT NULL, ArtistGenre TEXT, ArtistDuration INTEGER DEFAULT 0);
                 CREATE TABLE tblAlbum(AlbumId INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL, ArtistId INTEGER NOT NULL, AlbumName TEXT, AlbumReleaseYear INTEGER NOT NULL DEFAULT 1920, AlbumHasCover INTEGER NOT NULL DEFAULT 0, AlbumDuration INTEGER DEFAULT 0);
                 CREATE TABLE tblTrack(TrackId INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL, ArtistId INTEGER NOT NULL, AlbumId INTEGER NOT NULL, TrackNumber INTEGER NOT NULL DEFAULT 0, TrackName TEXT, TrackArtist TEXT, TrackFile TEXT NOT NULL, TrackDuration INTEGER NOT NULL DEFAULT 0, TrackRating INTEGER NOT NULL DEFAULT 3, TrackPlayCount INTEGER NOT NULL DEFAULT 0, TrackDateAdded DATETIME DEFAULT CURRENT_TIMESTAMP);
@@ -149,16 +149,19 @@ namespace CALRIBEX.Tests
                 INSERT INTO tblAlbum(ArtistId, AlbumName) VALUES(1, 'Old Album');
                 INSERT INTO tblTrack(ArtistId, AlbumId, TrackName, TrackFile, TrackDuration) VALUES(1, 1, 'Old Song', '/srv/old music/1.mp3', 60);
                 INSERT INTO tblUser(UserName, UserPassword, IsAdmin) VALUES('oldadmin', 'pw-admin', 1);
-                INSERT INTO tblUser(UserName, UserPassword, LastFmUser, LastFmPassword) VALUES('bob', 'pw-bob', 'bobfm', 'fm-secret');"))
+                INSERT INTO tblUser(UserName, UserPassword, LastFmUser, LastFmPassword) VALUES('bob', 'pw-bob', 'bobfm', 'fm-secret');");
+                s.EditConfig(config => config.Replace("<appSettings />", "<appSettings><add key=\"lang\" value=\"en-US\" /></appSettings>")
+                    .Replace("<connectionStrings />", "<connectionStrings><add name=\"Default\" connectionString=\"data source=" + Path.Combine(s.Root, "DB", "File", "CALRIBEX.db") + "\" /></connectionStrings>"));
+            }))
             {
-                Assert.Contains("Found version 1.0 of M.O.M<br/>Upgrade complete", old.Browser.Get("Upgrade.aspx"));
+                Assert.Contains("Found version 1.0 of M.O.M<br/>Upgrade complete", old.Admin.Get("Upgrade.aspx"));
                 var config = File.ReadAllText(Path.Combine(old.Root, "Web.config"));
                 foreach (var key in new[] { "RijndaelKey", "EnableShareSwitching", "SharedRemoveTrack", "OutputCacheTime", "CacheLyrics" })
                     Assert.Contains("key=\"" + key + "\"", config);
                 Assert.Matches("key=\"CurrentVersion\" value=\"1.1.1.0\"", config);
-                Assert.Equal("Default|/srv/old music|1", old.Sql("SELECT ShareName || '|' || ShareDirectory || '|' || (SELECT ShareId FROM tblTrack) FROM tblShares"));
-                Assert.Equal(0L, old.Sql("SELECT COUNT(*) FROM sqlite_master WHERE name = 'tblSys'"));
-                Assert.Equal(0L, old.Sql("SELECT COUNT(*) FROM tblUser WHERE UserPassword <> '' OR LastFmPassword <> ''"));
+                Assert.Equal("Default|/srv/old music|1", Scalar(old, "SELECT ShareName || '|' || ShareDirectory || '|' || (SELECT ShareId FROM tblTrack) FROM tblShares"));
+                Assert.Equal(0L, Scalar(old, "SELECT COUNT(*) FROM sqlite_master WHERE name = 'tblSys'"));
+                Assert.Equal(0L, Scalar(old, "SELECT COUNT(*) FROM tblUser WHERE UserPassword <> '' OR LastFmPassword <> ''"));
                 Assert.True(SignedIn(old.SignIn("bob", "pw-bob")));
                 Assert.False(SignedIn(old.SignIn("bob", "pw-admin")));
                 var admin = old.SignIn("oldadmin", "pw-admin");
@@ -167,72 +170,7 @@ namespace CALRIBEX.Tests
                 admin.Get("DB/Users.aspx");
                 Click(admin, ">oldadmin<", "Delete");
                 Assert.Contains("Cannot delete last admin!", admin.Html);
-                Assert.Equal(1L, old.Sql("SELECT COUNT(*) FROM tblUser WHERE UserName = 'oldadmin'"));
-            }
-        }
-
-        /// <summary>A second site, as an older version left it: a fresh copy of the web root with the given appSettings and a database made by sql (on a copy of the main site's database when sql changes it).</summary>
-        sealed class OldSite : IDisposable
-        {
-            public readonly string Root, Run, Db;
-            public readonly Browser Browser;
-            readonly string url;
-
-            public OldSite(SiteFixture site, string settings, string sql)
-            {
-                var work = Path.Combine(site.Work, "old-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-                Root = Path.Combine(work, "web");
-                Run = Path.Combine(work, "run");
-                Copy(Path.Combine(SiteFixture.Repo, "001_Source", "web"), Root);
-                Db = Path.Combine(Root, "DB", "File", "CALRIBEX.db");
-                File.Delete(Db);
-                if (sql.StartsWith("ALTER")) File.Copy(Path.Combine(site.Root, "DB", "File", "CALRIBEX.db"), Db);
-                Sql(sql);
-                var config = Path.Combine(Root, "Web.config");
-                File.WriteAllText(config, File.ReadAllText(config).Replace("<appSettings />", "<appSettings>" + settings + "</appSettings>")
-                    .Replace("<connectionStrings />", "<connectionStrings><add name=\"Default\" connectionString=\"data source=" + Db + "\" /></connectionStrings>"));
-                int port = SiteFixture.FreePort();
-                url = "http://127.0.0.1:" + port + "/";
-                var start = new ProcessStartInfo("bash", new[] { Path.Combine(SiteFixture.Repo, "001_Source", "start.sh"), Root, port.ToString(), Run }) { RedirectStandardOutput = true };
-                using (var p = Process.Start(start)) { p.StandardOutput.ReadToEnd(); p.WaitForExit(); }
-                Browser = new Browser(url);
-                for (var deadline = DateTime.Now.AddSeconds(120); ; System.Threading.Thread.Sleep(500))
-                {
-                    try { if (Browser.Get("Auth.aspx").Contains("txtUser")) break; } catch (System.Net.Http.HttpRequestException) { }
-                    if (DateTime.Now > deadline) throw new Exception("old site did not start: " + File.ReadAllText(Path.Combine(Run, "mono.log")));
-                }
-            }
-
-            public Browser SignIn(string user, string password)
-            {
-                var b = new Browser(url);
-                b.Get("Auth.aspx");
-                b.Submit("btnSubmit", "txtUser", user, "txtPwd", password);
-                return b;
-            }
-
-            public object Sql(string sql)
-            {
-                using (var c = new SqliteConnection("Data Source=" + Db + ";Pooling=False"))
-                {
-                    c.Open();
-                    var cmd = c.CreateCommand();
-                    cmd.CommandText = sql;
-                    return cmd.ExecuteScalar();
-                }
-            }
-
-            static void Copy(string from, string to)
-            {
-                Directory.CreateDirectory(to);
-                foreach (var f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
-                foreach (var d in Directory.GetDirectories(from)) Copy(d, Path.Combine(to, Path.GetFileName(d)));
-            }
-
-            public void Dispose()
-            {
-                foreach (var pid in new[] { "mono.pid", "nginx.pid" })
-                    try { Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(Run, pid)).Trim())).Kill(true); } catch { }
+                Assert.Equal(1L, Scalar(old, "SELECT COUNT(*) FROM tblUser WHERE UserName = 'oldadmin'"));
             }
         }
     }

@@ -203,8 +203,11 @@ namespace CALRIBEX.Tests
             }
 
             Assert.False(OldOneDropped(site));
-            using (var timed = SiteFixture.Copy(site, config => config.Replace("key=\"SharedRemoveTrack\" value=\"Played\"", "key=\"SharedRemoveTrack\" value=\"Time\"")))
+            using (var timed = SiteFixture.Copy(site.Root, s => s.EditConfig(config => config.Replace("key=\"SharedRemoveTrack\" value=\"Played\"", "key=\"SharedRemoveTrack\" value=\"Time\""))))
+            {
+                timed.Admin = timed.SignIn(SiteFixture.AdminName, SiteFixture.AdminPassword);
                 Assert.True(OldOneDropped(timed));
+            }
         }
 
         [Fact]

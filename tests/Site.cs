@@ -59,20 +59,25 @@ namespace CALRIBEX.Tests
             Admin.Get("DB/Sync.aspx?a=Full");
         }
 
-        /// <summary>A second site: a copy of this one's web root, its database included, with its Web.config changed by edit.</summary>
-        public static SiteFixture Copy(SiteFixture original, Func<string, string> edit) => new SiteFixture(original, edit);
+        /// <summary>A second site on a copy of the web root at from (paths into from in its Web.config follow the copy), made ready by prepare.</summary>
+        public static SiteFixture Copy(string from, Action<SiteFixture> prepare) => new SiteFixture(from, prepare);
 
-        SiteFixture(SiteFixture original, Func<string, string> edit)
+        SiteFixture(string from, Action<SiteFixture> prepare)
         {
             try
             {
-                CopyDir(original.Root, Root);
-                var config = Path.Combine(Root, "Web.config");
-                File.WriteAllText(config, edit(File.ReadAllText(config).Replace(original.Root, Root)));
+                CopyDir(from, Root);
+                EditConfig(config => config.Replace(from, Root));
+                prepare(this);
                 Launch();
-                Admin = SignIn(AdminName, AdminPassword);
             }
             catch { Dispose(); throw; }
+        }
+
+        public void EditConfig(Func<string, string> edit)
+        {
+            var config = Path.Combine(Root, "Web.config");
+            File.WriteAllText(config, edit(File.ReadAllText(config)));
         }
 
         void Launch()
