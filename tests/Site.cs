@@ -142,7 +142,7 @@ namespace CALRIBEX.Tests
             return d.FullName;
         }
 
-        public static int FreePort()
+        static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -181,13 +181,6 @@ namespace CALRIBEX.Tests
         {
             response = client.GetAsync(url).GetAwaiter().GetResult();
             return response.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
-        }
-
-        public string Post(string url, params string[] nameValues)
-        {
-            var fields = new List<KeyValuePair<string, string>>();
-            for (int i = 0; i < nameValues.Length; i += 2) fields.Add(new KeyValuePair<string, string>(nameValues[i], nameValues[i + 1]));
-            return Send(new HttpRequestMessage(HttpMethod.Post, url) { Content = new FormUrlEncodedContent(fields) });
         }
 
         /// <summary>Posts the current page's form back, as a click on button (null for none) with the given fields changed; a null value unchecks.</summary>
