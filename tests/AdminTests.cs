@@ -107,6 +107,8 @@ namespace CALRIBEX.Tests
             b.Submit("btnSQL", "txtSQL", "CREATE TABLE tblConsoleTest(x)");
             Assert.Contains("Successfully executed statement.", b.Html);
             Assert.Single(site.Sql("SELECT * FROM sqlite_master WHERE name = 'tblConsoleTest'"));
+            b.Submit("btnSQL", "txtSQL", "SELECT MAX(x) FROM tblConsoleTest");
+            Assert.Contains("Successfully executed statement.", b.Html);
             b.Submit("btnSQL", "txtSQL", "DROP TABLE tblConsoleTest");
             Assert.Empty(site.Sql("SELECT * FROM sqlite_master WHERE name = 'tblConsoleTest'"));
             b.Submit("btnSQL", "txtSQL", "SELEC nothing");

@@ -65,6 +65,13 @@ namespace CALRIBEX.Tests
             Assert.Contains("Abbey Road</a>", beatles);
             Assert.Contains("var CurrentArtist = 'Beatles, The';", beatles);
             Assert.DoesNotContain("Kind Of Blue", beatles);
+            site.Sql("INSERT INTO tblArtist(ArtistName, ArtistGenre) VALUES('Lib & Co\\Live', 'Libtronica'), ('Lib Gone', 'Libtronica')");
+            site.Sql("INSERT INTO tblAlbum(ArtistId, AlbumName, AlbumReleaseYear, IsActive) SELECT ArtistId, ArtistName || ' Album', 2001, ArtistName <> 'Lib Gone' FROM tblArtist WHERE ArtistName IN ('Lib & Co\\Live', 'Lib Gone')");
+            var amp = site.Admin.Get("Browse.aspx?t=album&id=" + ArtistId("Lib & Co\\Live"));
+            Assert.Contains(">Lib &amp; Co\\Live</h2>", amp);
+            Assert.Contains("var CurrentArtist = 'Lib & Co\\\\Live';", amp);
+            site.Admin.Get("Browse.aspx?t=album&id=" + ArtistId("Lib Gone"));
+            Assert.Equal(HttpStatusCode.OK, site.Admin.Status);
             var rock = site.Admin.Get("Browse.aspx?t=album&g=Rock");
             Assert.Contains("Abbey Road</a>", rock);
             Assert.DoesNotContain("Kind Of Blue", rock);

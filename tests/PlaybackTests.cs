@@ -32,8 +32,10 @@ namespace CALRIBEX.Tests
             site.Sql("INSERT INTO tblArtist(ArtistName, ArtistGenre) VALUES('Issue5 Band', 'Pop')");
             site.Sql("INSERT INTO tblAlbum(ArtistId, AlbumName, AlbumReleaseYear, AlbumHasCover) SELECT ArtistId, 'Issue5 Album', 2001, 1 FROM tblArtist WHERE ArtistName = 'Issue5 Band'");
             site.Sql("INSERT INTO tblTrack(ShareId, ArtistId, AlbumId, TrackNumber, TrackName, TrackFile, TrackDuration) SELECT t.ShareId, a.ArtistId, a.AlbumId, n, name, '" + file + "', d"
-                + " FROM tblAlbum a, tblTrack t, (SELECT 1 n, 'Issue5 Song' name, 10 d UNION SELECT 2, 'Issue5 Tune', 8) WHERE a.AlbumName = 'Issue5 Album' AND t.TrackName = 'Come Together'");
+                + " FROM tblAlbum a, tblTrack t, (SELECT 1 n, 'Issue5 Song' name, 10 d UNION SELECT 2, 'Issue5 Tune', 8 UNION SELECT 3, '" + Live + "', 9) WHERE a.AlbumName = 'Issue5 Album' AND t.TrackName = 'Come Together'");
         }
+
+        const string Live = "Issue5 \"Live\" \\ Take";
 
         /// <summary>A second, plain user (same password as the admin).</summary>
         Browser User5()
@@ -102,12 +104,15 @@ namespace CALRIBEX.Tests
             r = Json(site.Admin, "DB/JSON/Search.aspx?q=what");
             Assert.Equal(new[] { "So What" }, Names(r, "tracks"));
             Assert.Equal(Id("So What"), r.GetProperty("tracks")[0].GetProperty("Id").GetString());
+            OwnTracks();
+            Assert.Equal(new[] { Live }, Names(Json(site.Admin, "DB/JSON/Search.aspx?q=take"), "tracks"));
         }
 
         [Fact]
         public void BrowseListsArtistsWithCoveredAlbumsAndAlbums()
         {
             OwnTracks();
+            site.Sql("INSERT INTO tblAlbum(ArtistId, AlbumName, AlbumReleaseYear) SELECT ArtistId, '" + Live + "', 2002 FROM tblArtist WHERE ArtistName = 'Issue5 Band'");
             var artists = Json(site.Admin, "DB/JSON/Browse.aspx?t=artist").GetProperty("result").EnumerateArray().ToList();
             var own = artists.Single(a => a.GetProperty("name").GetString() == "Issue5 Band");
             Assert.Equal(int.Parse(AlbumId("Issue5 Album")), own.GetProperty("albums").EnumerateArray().Single().GetInt32());
@@ -116,6 +121,7 @@ namespace CALRIBEX.Tests
             var all = Json(site.Admin, "DB/JSON/Browse.aspx?t=album").GetProperty("result").EnumerateArray().Select(a => a.GetProperty("name").GetString()).ToList();
             Assert.Contains("Abbey Road", all);
             Assert.Contains("Kind Of Blue", all);
+            Assert.Contains(Live, all);
             var one = Json(site.Admin, "DB/JSON/Browse.aspx?t=album&id=" + ArtistId("Miles Davis")).GetProperty("result").EnumerateArray().Single();
             Assert.Equal("Kind Of Blue", one.GetProperty("name").GetString());
             Assert.Equal(1959, one.GetProperty("releaseYear").GetInt32());
@@ -142,6 +148,8 @@ namespace CALRIBEX.Tests
             Assert.Equal("Abbey Road", album.GetProperty("name").GetString());
             Assert.Equal("Rock", album.GetProperty("genre").GetString());
             Assert.Equal(new[] { 20, 12 }, album.GetProperty("tracks").EnumerateArray().Select(t => t.GetProperty("trackDuration").GetInt32()));
+            OwnTracks();
+            Assert.Equal(Live, Json(site.Admin, "DB/JSON/Load.aspx?t=album&id=" + AlbumId("Issue5 Album")).GetProperty("result")[0].GetProperty("tracks")[2].GetProperty("trackName").GetString());
 
             var dir = Uri.EscapeDataString(Path.Combine(site.Music, "Beatles", "Abbey Road"));
             Assert.Equal(new[] { some }, Ids("t=directory&d=" + dir + "&id=1"));
@@ -163,10 +171,18 @@ namespace CALRIBEX.Tests
             Assert.Equal("Issue5's List", mine.GetProperty("name").GetString());
             Assert.False(mine.GetProperty("shared").GetBoolean());
             Assert.DoesNotContain("Issue5's List", User5().Get("DB/JSON/Playlist.aspx?a=get"));
+            // another user's save and delete leave the list alone
+            Assert.NotEqual(id, Json(User5(), "DB/JSON/Playlist.aspx?a=save&id=" + id + "&n=Theirs&s=false&tid=" + come).GetProperty("id").GetInt32().ToString());
+            User5().Get("DB/JSON/Playlist.aspx?a=delete&id=" + id);
+            Assert.Equal(what, tracks(id));
 
             var loaded = Json(site.Admin, "DB/JSON/Playlist.aspx?a=load&id=" + id).GetProperty("result").EnumerateArray().Single();
             Assert.Equal("So What", loaded.GetProperty("name").GetString());
             Assert.Equal("Miles Davis", loaded.GetProperty("artistName").GetString());
+            OwnTracks();
+            var live = Json(site.Admin, "DB/JSON/Playlist.aspx?a=save&n=" + Uri.EscapeDataString("Issue5 \"Live\"") + "&s=false&tid=" + Id(Live)).GetProperty("id").GetInt32();
+            Assert.Equal(Live, Json(site.Admin, "DB/JSON/Playlist.aspx?a=load&id=" + live).GetProperty("result")[0].GetProperty("name").GetString());
+            Assert.Contains(Json(site.Admin, "DB/JSON/Playlist.aspx?a=get").GetProperty("result").EnumerateArray(), p => p.GetProperty("name").GetString() == "Issue5 \"Live\"");
 
             Assert.Contains("OK", site.Admin.Get("DB/JSON/Playlist.aspx?a=delete&id=" + id));
             Assert.Empty(site.Sql("SELECT PlaylistId FROM tblPlaylist WHERE PlaylistId = " + id));
@@ -182,6 +198,9 @@ namespace CALRIBEX.Tests
             Assert.StartsWith("{Queue:[", poll);
             Assert.Contains(entry, poll);
             Assert.Contains(entry, User5().Get("DB/JSON/Playlist.aspx?a=sharedload"));
+            string live = Id(Live), queued = site.Admin.Get("DB/JSON/Playlist.aspx?a=sharedpoll&q=" + Uri.EscapeDataString("New|" + live + "|" + Live + "|" + AlbumId("Issue5 Album") + "|" + ArtistId("Issue5 Band") + "|Issue5 Band"));
+            Assert.Contains("name:'Issue5 \"Live\" \\\\ Take'", queued);
+            site.Admin.Get("DB/JSON/Playlist.aspx?a=sharedpoll&q=" + Uri.EscapeDataString("Removed|" + live));
             poll = User5().Get("DB/JSON/Playlist.aspx?a=sharedpoll&q=" + Uri.EscapeDataString("Removed|" + id));
             Assert.DoesNotContain("id:" + id + ",", poll);
             Assert.Empty(site.Sql("SELECT TrackId FROM tblPlaylistShared WHERE TrackId = " + id));

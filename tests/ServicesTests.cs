@@ -134,6 +134,9 @@ namespace CALRIBEX.Tests
             Assert.True(new DateTime(long.Parse(cached.Split('|')[0])) > DateTime.Now.AddDays(6));
             // the second time comes from tblArtist, whatever is asked for
             Assert.Equal(article, site.Admin.Get("DB/JSON/Wikipedia.aspx?ar=Miles Davis&q=No Such Page"));
+            // a title with an ampersand is asked for whole; the article's own tags stay text
+            Assert.Equal("{Content:\"<b>Simon & Garfunkel</b> were an American folk duo.&lt;br /&gt;They met at school.\"}",
+                site.Admin.Get("DB/JSON/Wikipedia.aspx?ar=Simon&q=" + Uri.EscapeDataString("Simon & Garfunkel")));
         }
 
         [Fact]

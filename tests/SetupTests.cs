@@ -26,6 +26,10 @@ namespace CALRIBEX.Tests
             var main = site.Admin.Get("Default.aspx");
             Assert.Contains("DB/Shares.aspx", main);
             Assert.Contains("Setup already completed!", site.Admin.Get("Setup.aspx"));
+            // the administrator step sent again from its page once setup is done makes no one
+            var late = new Browser(site.BaseUrl) { Html = site.SetupUserPage, Url = new System.Uri(site.BaseUrl + "Setup.aspx") };
+            Assert.Contains("Setup already completed!", late.Submit("btnUser", "txtUsername", "late", "txtPassword", "late"));
+            Assert.Empty(site.Sql("SELECT UserId FROM tblUser WHERE UserName = 'late'"));
         }
     
         [Fact]

@@ -31,7 +31,7 @@ namespace CALRIBEX.Tests
         public string BaseUrl => "http://127.0.0.1:" + Port + "/";
         public const string AdminName = "admin", AdminPassword = "secret";
         public Browser Admin;
-        public string SetupSyncPage;
+        public string SetupSyncPage, SetupUserPage;
 
         public SiteFixture()
         {
@@ -51,7 +51,7 @@ namespace CALRIBEX.Tests
             services.BeginErrorReadLine();
             Launch();
             Admin.Get("Setup.aspx");
-            Admin.Submit("btnLang", "ddlLang", "en-US");
+            SetupUserPage = Admin.Submit("btnLang", "ddlLang", "en-US");
             Admin.Submit("btnUser", "txtUsername", AdminName, "txtPassword", AdminPassword);
             Admin.Submit("btnAdv", "cbShareSwitching", "on", "cbFileCheck", "on");
             Admin.Submit("btnMusic", "txtShareName", "Music", "txtPath", Music);

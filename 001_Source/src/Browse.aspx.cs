@@ -36,7 +36,7 @@ public class Browse : System.Web.UI.Page {
 								albums = new StringBuilder( "\"albums\":[" );
 								
 								sb.Append( "{" );
-								sb.Append( "\"name\":\"" + dr["ArtistName"].ToString() + "\"," );
+								sb.Append( "\"name\":\"" + HttpUtility.JavaScriptStringEncode(dr["ArtistName"].ToString()) + "\"," );
 								sb.Append( "\"id\":" + currentArtistId.ToString() + "," );
 							} // if
 
@@ -65,9 +65,9 @@ public class Browse : System.Web.UI.Page {
 
 					using( SqliteDataReader dr = cDb.GetDataReader( SQL ) ) {
 						while( dr.Read() ) {
-							sb.Append( "{\"name\":\""+dr["AlbumName"]+"\"," );
+							sb.Append( "{\"name\":\""+HttpUtility.JavaScriptStringEncode(dr["AlbumName"].ToString())+"\"," );
 							sb.Append( "\"id\":"+dr["AlbumId"]+"," );
-							sb.Append( "\"artistName\":\""+dr["ArtistName"]+"\"," );
+							sb.Append( "\"artistName\":\""+HttpUtility.JavaScriptStringEncode(dr["ArtistName"].ToString())+"\"," );
 							sb.Append( "\"artistId\":"+dr["ArtistId"]+"," );
 							sb.Append( "\"releaseYear\":"+dr["AlbumReleaseYear"]+"," );
 							sb.Append( "\"hasCover\":" + (Convert.ToInt32( dr["AlbumHasCover"] ) == 1 ? "true" : "false" ) + "}," );

@@ -45,7 +45,9 @@ namespace CALRIBEX
 
         protected void Page_Load(object sender, EventArgs e)
         {
-            if (!IsPostBack && !RunSetup())
+            // after the first view, setup's postbacks go on until it has made the administrator, and then only for that administrator
+            bool setupAdmin = User.Identity.IsAuthenticated && ((FormsIdentity)User.Identity).Ticket.UserData.Split('|')[1] == "true";
+            if (!RunSetup() && (!IsPostBack || (MOMDB.GetUsers().Count > 0 && !setupAdmin)))
             {
                 Response.Write("Setup already completed!");
                 Response.End();

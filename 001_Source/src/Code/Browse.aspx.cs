@@ -96,14 +96,14 @@ namespace CALRIBEX
                     else
                     {
                         albums = MOMDB.GetAlbums(id);
-                        if (id > 0)
+                        if (id > 0 && albums.Count > 0)
                         {
-                            heading.InnerHtml = albums[0].ArtistName;
+                            heading.InnerText = albums[0].ArtistName;
                             heading.Visible = true;
 
                             ArtistInfo.Visible = true;
                             string artist = albums[0].ArtistName;
-                            artist = artist.Replace("'", "\\'");
+                            artist = HttpUtility.JavaScriptStringEncode(artist);
                             ClientScript.RegisterStartupScript(this.GetType(), "ArtistInfo", "var CurrentArtist = '" + artist + "';", true);
                         }
                     }

@@ -29,7 +29,7 @@ namespace CALRIBEX.DB.JSON
 					while(dr.Read())
 					{
 						sb.Append("{");
-						sb.Append("\"Name\":\"" + dr["ArtistName"].ToString() + "\",");
+						sb.Append("\"Name\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(dr["ArtistName"].ToString()) + "\",");
 						sb.Append("\"Id\":\"" + dr["ArtistId"].ToString() + "\"");
 						sb.Append("},");
 						artistCounter++;
@@ -46,7 +46,7 @@ namespace CALRIBEX.DB.JSON
 						while(dr.Read())
 						{
 							sb.Append("{");
-							sb.Append("\"Name\":\"" + dr["AlbumName"].ToString() + "\",");
+							sb.Append("\"Name\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(dr["AlbumName"].ToString()) + "\",");
 							sb.Append("\"Id\":\"" + dr["AlbumId"].ToString() + "\"");
 							sb.Append("},");
 							albumCounter++;
@@ -64,7 +64,7 @@ namespace CALRIBEX.DB.JSON
 						while(dr.Read())
 						{
 							sb.Append("{");
-							sb.Append("\"Name\":\"" + dr["TrackName"].ToString() + "\",");
+							sb.Append("\"Name\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(dr["TrackName"].ToString()) + "\",");
 							sb.Append("\"Id\":\"" + dr["TrackId"].ToString() + "\"");
 							sb.Append("},");
 							trackCounter++;

@@ -89,19 +89,19 @@ namespace CALRIBEX.Player
                             switch (type)
                             {
                                 case "left":
-                                    bloop.Setters[i] = new Setter(Canvas.LeftProperty, Double.Parse(value));
+                                    bloop.Setters[i] = new Setter(Canvas.LeftProperty, Double.Parse(value, System.Globalization.CultureInfo.InvariantCulture));
                                     break;
 
                                 case "top":
-                                    bloop.Setters[i] = new Setter(Canvas.TopProperty, Double.Parse(value));
+                                    bloop.Setters[i] = new Setter(Canvas.TopProperty, Double.Parse(value, System.Globalization.CultureInfo.InvariantCulture));
                                     break;
 
                                 case "width":
-                                    bloop.Setters[i] = new Setter(FrameworkElement.WidthProperty, Double.Parse(value));
+                                    bloop.Setters[i] = new Setter(FrameworkElement.WidthProperty, Double.Parse(value, System.Globalization.CultureInfo.InvariantCulture));
                                     break;
 
                                 case "height":
-                                    bloop.Setters[i] = new Setter(FrameworkElement.HeightProperty, Double.Parse(value));
+                                    bloop.Setters[i] = new Setter(FrameworkElement.HeightProperty, Double.Parse(value, System.Globalization.CultureInfo.InvariantCulture));
                                     break;
 
                                 case "font-family":
@@ -109,11 +109,11 @@ namespace CALRIBEX.Player
                                     break;
 
                                 case "font-size":
-                                    bloop.Setters[i] = new Setter(TextBlock.FontSizeProperty, Double.Parse(value));                                    
+                                    bloop.Setters[i] = new Setter(TextBlock.FontSizeProperty, Double.Parse(value, System.Globalization.CultureInfo.InvariantCulture));                                    
                                     break;
 
                                 case "opacity":
-                                    bloop.Setters[i] = new Setter(UIElement.OpacityProperty, Double.Parse(value));
+                                    bloop.Setters[i] = new Setter(UIElement.OpacityProperty, Double.Parse(value, System.Globalization.CultureInfo.InvariantCulture));
                                     break;
 
                                 case "border-color":
@@ -162,7 +162,9 @@ namespace CALRIBEX.Player
                     {
                         for (int j = 0; j < rule.Setters.Length; j++)
                         {
-                            element.SetValue(rule.Setters[j].Property, rule.Setters[j].Value);
+                            // a declaration the parser does not take leaves its setter empty
+                            if (rule.Setters[j] != null)
+                                element.SetValue(rule.Setters[j].Property, rule.Setters[j].Value);
                         }
                     }
                 }

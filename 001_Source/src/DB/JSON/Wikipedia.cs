@@ -74,7 +74,7 @@ namespace CALRIBEX.DB.JSON
 
 					if (result == null)
 					{ // new non-cached value
-						result = GetWikiContent(query);
+						result = GetWikiContent(Server.UrlEncode(query));
 
 						#region Post Processing
 						if(result.IndexOf("==") > -1)
@@ -99,9 +99,7 @@ namespace CALRIBEX.DB.JSON
 						result = Regex.Replace(result, @"'''([^''']+)'''", @"<b>$1</b>", RegexOptions.Singleline);
 						result = Regex.Replace(result, @"''([^'']+)''", @"<i>$1</i>", RegexOptions.Singleline);
 
-						// put tags back
-						result = result.Replace("&lt;", "<");
-						result = result.Replace("&gt;", ">");
+						// the article's own tags stay escaped
 
 						// trim
 						result = result.Trim();

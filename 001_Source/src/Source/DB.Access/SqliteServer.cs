@@ -118,7 +118,7 @@ namespace CALRIBEX.DB.Access
                 }
             }
 
-            if (Result == null)
+            if (Result == null || Result == DBNull.Value)
             {
                 return 0;
             }

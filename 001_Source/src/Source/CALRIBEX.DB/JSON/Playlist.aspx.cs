@@ -23,6 +23,8 @@ namespace CALRIBEX.DB.JSON
                     string ids = Request.QueryString["tid"];
                     using (CALRIBEX.DB.Access.SqliteServer server = new CALRIBEX.DB.Access.SqliteServer("Default"))
                     {
+                        // a list that is not the user's own is saved as a new one
+                        id = server.Execute("SELECT PlaylistId FROM tblPlaylist WHERE PlaylistId = {0} AND UserId = {1}", id, this.UserId);
                         if (id == 0)
                         {
                             id = server.Execute("INSERT INTO tblPlaylist(UserId, PlaylistName, PlaylistShared) VALUES({0}, '{1}', {2});SELECT last_insert_rowid()", this.UserId, (name ?? ""), shared);
@@ -47,7 +49,7 @@ namespace CALRIBEX.DB.JSON
                         {
                             while (reader.Read())
                             {
-                                data.Append("{\"id\":" + reader["PlaylistId"].ToString() + ", \"name\":\"" + reader["PlaylistName"].ToString() + "\", \"shared\":" + (Convert.ToInt32(reader["PlaylistShared"]) == 1).ToString().ToLower() + "},");
+                                data.Append("{\"id\":" + reader["PlaylistId"].ToString() + ", \"name\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(reader["PlaylistName"].ToString()) + "\", \"shared\":" + (Convert.ToInt32(reader["PlaylistShared"]) == 1).ToString().ToLower() + "},");
                                 i++;
                             }
                         }
@@ -75,7 +77,7 @@ namespace CALRIBEX.DB.JSON
                         {
                             while (reader.Read())
                             {
-                                data.Append("{\"id\":" + reader["TrackId"].ToString() + ",\"name\":\"" + reader["TrackName"].ToString() + "\", \"albumId\":" + reader["AlbumId"].ToString() + ", \"artistId\":" + reader["ArtistId"].ToString() + ", \"artistName\":\"" + reader["ArtistName"].ToString() + "\"},");
+                                data.Append("{\"id\":" + reader["TrackId"].ToString() + ",\"name\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(reader["TrackName"].ToString()) + "\", \"albumId\":" + reader["AlbumId"].ToString() + ", \"artistId\":" + reader["ArtistId"].ToString() + ", \"artistName\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(reader["ArtistName"].ToString()) + "\"},");
                             }
                         }
                     }
@@ -85,8 +87,8 @@ namespace CALRIBEX.DB.JSON
                 case "delete":
                     using (CALRIBEX.DB.Access.SqliteServer server = new CALRIBEX.DB.Access.SqliteServer("Default"))
                     {
-                        server.Execute("DELETE FROM tblPlaylist WHERE PlaylistId = {0}", id);
-                        server.Execute("DELETE FROM tblPlaylistTrack WHERE PlaylistId = {0}", id);
+                        server.Execute("DELETE FROM tblPlaylist WHERE PlaylistId = {0} AND UserId = {1}", id, this.UserId);
+                        server.Execute("DELETE FROM tblPlaylistTrack WHERE PlaylistId = {0} AND PlaylistId NOT IN (SELECT PlaylistId FROM tblPlaylist)", id);
                     }
                     data.Append("{\"status\":\"OK\"}");
                     break;
@@ -106,7 +108,7 @@ namespace CALRIBEX.DB.JSON
                             while (reader.Read())
                             {
                                 data.Append(string.Format("{{user:'{0}',id:{1},name:'{2}',albumId:{3},artistId:{4},artistName:'{5}'}},",
-                                    reader["UserName"].ToString().Replace("'", "\\'"), reader["TrackId"].ToString(), reader["TrackName"].ToString().Replace("'", "\\'"), reader["AlbumId"].ToString(), reader["ArtistId"].ToString(), reader["ArtistName"].ToString().Replace("'", "\\'")));
+                                    reader["UserName"].ToString().Replace("\\", "\\\\").Replace("'", "\\'"), reader["TrackId"].ToString(), reader["TrackName"].ToString().Replace("\\", "\\\\").Replace("'", "\\'"), reader["AlbumId"].ToString(), reader["ArtistId"].ToString(), reader["ArtistName"].ToString().Replace("\\", "\\\\").Replace("'", "\\'")));
                                 i++;
                             }
                         }
@@ -162,7 +164,7 @@ namespace CALRIBEX.DB.JSON
                             while (reader.Read())
                             {
                                 data.Append(string.Format("{{user:'{0}',id:{1},name:'{2}',albumId:{3},artistId:{4},artistName:'{5}'}},",
-                                    reader["UserName"].ToString().Replace("'", "\\'"), reader["TrackId"].ToString(), reader["TrackName"].ToString().Replace("'", "\\'"), reader["AlbumId"].ToString(), reader["ArtistId"].ToString(), reader["ArtistName"].ToString().Replace("'", "\\'")));
+                                    reader["UserName"].ToString().Replace("\\", "\\\\").Replace("'", "\\'"), reader["TrackId"].ToString(), reader["TrackName"].ToString().Replace("\\", "\\\\").Replace("'", "\\'"), reader["AlbumId"].ToString(), reader["ArtistId"].ToString(), reader["ArtistName"].ToString().Replace("\\", "\\\\").Replace("'", "\\'")));
                                 i++;
                             }
                         }

@@ -139,23 +139,23 @@ namespace CALRIBEX.DB.JSON {
 							int i = 0;
 							while (reader.Read()) {
 								if (i == 0) {
-									sb.Append("{\"name\":\"" + reader["AlbumName"] + "\",");
+									sb.Append("{\"name\":\"" + JsonFix(reader["AlbumName"].ToString()) + "\",");
 									sb.Append("\"id\":" + reader["AlbumId"] + ",");
 									sb.Append("\"hasCover\":" + (Convert.ToInt32(reader["AlbumHasCover"]) == 1 ? "true" : "false") + ",");
-									sb.Append("\"artistName\":\"" + reader["ArtistName"] + "\",");
+									sb.Append("\"artistName\":\"" + JsonFix(reader["ArtistName"].ToString()) + "\",");
 									sb.Append("\"artistId\":" + reader["ArtistId"] + ",");
 									sb.Append("\"releaseYear\":" + reader["AlbumReleaseYear"] + ",");
-									sb.Append("\"genre\":\"" + reader["ArtistGenre"] + "\",");
+									sb.Append("\"genre\":\"" + JsonFix(reader["ArtistGenre"].ToString()) + "\",");
 									sb.Append("\"tracks\":[");
 									sb.Append("{\"trackId\":" + reader["TrackId"] + ",");
-									sb.Append("\"trackName\":\"" + reader["TrackName"].ToString().Replace("\"","\\\"") + "\",");
-									sb.Append("\"trackArtist\":\"" + reader["TrackArtist"] + "\",");
+									sb.Append("\"trackName\":\"" + JsonFix(reader["TrackName"].ToString()) + "\",");
+									sb.Append("\"trackArtist\":\"" + JsonFix(reader["TrackArtist"].ToString()) + "\",");
 									sb.Append("\"trackNumber\":" + reader["TrackNumber"] + ",");
 									sb.Append("\"trackDuration\":" + reader["TrackDuration"] + "},");
 								} else {
 									sb.Append("{\"trackId\":" + reader["TrackId"] + ",");
-									sb.Append("\"trackName\":\"" + reader["TrackName"].ToString().Replace("\"","\\\"") + "\",");
-									sb.Append("\"trackArtist\":\"" + reader["TrackArtist"] + "\",");
+									sb.Append("\"trackName\":\"" + JsonFix(reader["TrackName"].ToString()) + "\",");
+									sb.Append("\"trackArtist\":\"" + JsonFix(reader["TrackArtist"].ToString()) + "\",");
 									sb.Append("\"trackNumber\":" + reader["TrackNumber"] + ",");
 									sb.Append("\"trackDuration\":" + reader["TrackDuration"] + "},");
 								}
@@ -227,7 +227,7 @@ namespace CALRIBEX.DB.JSON {
 			if (str == null) {
 				return "";
 			}
-			str = str.Replace("\"", "\\\"");
+			str = str.Replace("\\", "\\\\").Replace("\"", "\\\"");
 			return str;
 		}
 	}

@@ -120,7 +120,7 @@ namespace CALRIBEX.DB.Access
             }
 
             return 
-                retval == null ? 0:int.Parse(retval.ToString());
+                retval == null || retval == DBNull.Value ? 0:int.Parse(retval.ToString());
         }
 
         public SQLiteDataReader GetDataReader(string SQLite, params object[] parameters)
