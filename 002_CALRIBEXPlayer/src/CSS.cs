@@ -76,7 +76,7 @@ namespace CALRIBEX.Player
                         var declarations = rule.Substring(rule.IndexOf('{') + 1).Trim();
                         var declaration = declarations.Split(';');
 
-                        var bloop = new Rule(style, declaration.Length - 1);
+                        var newRule = new Rule(style, declaration.Length - 1);
 
 
                         for (int i = 0; i < declaration.Length - 1; i++)
@@ -89,51 +89,51 @@ namespace CALRIBEX.Player
                             switch (type)
                             {
                                 case "left":
-                                    bloop.Setters[i] = new Setter(Canvas.LeftProperty, Double.Parse(value, System.Globalization.CultureInfo.InvariantCulture));
+                                    newRule.Setters[i] = new Setter(Canvas.LeftProperty, Double.Parse(value, System.Globalization.CultureInfo.InvariantCulture));
                                     break;
 
                                 case "top":
-                                    bloop.Setters[i] = new Setter(Canvas.TopProperty, Double.Parse(value, System.Globalization.CultureInfo.InvariantCulture));
+                                    newRule.Setters[i] = new Setter(Canvas.TopProperty, Double.Parse(value, System.Globalization.CultureInfo.InvariantCulture));
                                     break;
 
                                 case "width":
-                                    bloop.Setters[i] = new Setter(FrameworkElement.WidthProperty, Double.Parse(value, System.Globalization.CultureInfo.InvariantCulture));
+                                    newRule.Setters[i] = new Setter(FrameworkElement.WidthProperty, Double.Parse(value, System.Globalization.CultureInfo.InvariantCulture));
                                     break;
 
                                 case "height":
-                                    bloop.Setters[i] = new Setter(FrameworkElement.HeightProperty, Double.Parse(value, System.Globalization.CultureInfo.InvariantCulture));
+                                    newRule.Setters[i] = new Setter(FrameworkElement.HeightProperty, Double.Parse(value, System.Globalization.CultureInfo.InvariantCulture));
                                     break;
 
                                 case "font-family":
-                                    bloop.Setters[i] = new Setter(TextBlock.FontFamilyProperty, new FontFamily(value));
+                                    newRule.Setters[i] = new Setter(TextBlock.FontFamilyProperty, new FontFamily(value));
                                     break;
 
                                 case "font-size":
-                                    bloop.Setters[i] = new Setter(TextBlock.FontSizeProperty, Double.Parse(value, System.Globalization.CultureInfo.InvariantCulture));                                    
+                                    newRule.Setters[i] = new Setter(TextBlock.FontSizeProperty, Double.Parse(value, System.Globalization.CultureInfo.InvariantCulture));                                    
                                     break;
 
                                 case "opacity":
-                                    bloop.Setters[i] = new Setter(UIElement.OpacityProperty, Double.Parse(value, System.Globalization.CultureInfo.InvariantCulture));
+                                    newRule.Setters[i] = new Setter(UIElement.OpacityProperty, Double.Parse(value, System.Globalization.CultureInfo.InvariantCulture));
                                     break;
 
                                 case "border-color":
-                                    bloop.Setters[i] = new Setter(Shape.StrokeProperty, new SolidColorBrush(HexToRgbColor(value)));
+                                    newRule.Setters[i] = new Setter(Shape.StrokeProperty, new SolidColorBrush(HexToRgbColor(value)));
                                     break;
 
                                 case "background-color":
-                                    bloop.Setters[i] = new Setter(Shape.FillProperty, new SolidColorBrush(HexToRgbColor(value)));
+                                    newRule.Setters[i] = new Setter(Shape.FillProperty, new SolidColorBrush(HexToRgbColor(value)));
                                     break;
 
                                 case "visibility":
                                     if (value.ToLower() == "visible" || value.ToLower() == "collapsed")
                                     {
                                         Visibility visibility = (Visibility)Enum.Parse(typeof(Visibility), value, true);
-                                        bloop.Setters[i] = new Setter(UIElement.VisibilityProperty, visibility);
+                                        newRule.Setters[i] = new Setter(UIElement.VisibilityProperty, visibility);
                                     }
                                     break;
                             }
                         }
-                        _Rules.Add(bloop);
+                        _Rules.Add(newRule);
                     }
                 }
 
