@@ -182,7 +182,7 @@ namespace CALRIBEX
 						newShareId = db.Execute(
 							"INSERT INTO tblShares(ShareName, ShareDirectory, DateSynched) VALUES('{0}', '{1}', '{2}');SELECT last_insert_rowid()",
 							"Default", 
-							(sharePath ?? "").Replace("'", "''"), 
+							sharePath.Replace("'", "''"), 
 							lastSync.ToString("yyyy-MM-dd HH:mm:ss"));
 					}
 
