@@ -195,27 +195,27 @@ namespace CALRIBEX.DB.JSON
 
 							if (mode == "submit")
 							{
-								Dictionary<int, List<string>> catchTinScrobble = null;
+								Dictionary<int, List<string>> cachedScrobbles = null;
 
 								if (HttpRuntime.Cache["Scrobble"] != null)
 								{
-									catchTinScrobble = (Dictionary<int, List<string>>)HttpRuntime.Cache["Scrobble"];
+									cachedScrobbles = (Dictionary<int, List<string>>)HttpRuntime.Cache["Scrobble"];
 								}
 								else
 								{
-									catchTinScrobble = new Dictionary<int, List<string>>();
+									cachedScrobbles = new Dictionary<int, List<string>>();
 								}
 
-								if (catchTinScrobble.ContainsKey(this.UserId))
+								if (cachedScrobbles.ContainsKey(this.UserId))
 								{
-									catchTinScrobble[this.UserId].Add(sm);
+									cachedScrobbles[this.UserId].Add(sm);
 								}
 								else
 								{
-									catchTinScrobble.Add(this.UserId, new List<string>(new string[] { sm }));
+									cachedScrobbles.Add(this.UserId, new List<string>(new string[] { sm }));
 								}
 
-								HttpRuntime.Cache.Insert("Scrobble", catchTinScrobble);
+								HttpRuntime.Cache.Insert("Scrobble", cachedScrobbles);
 							}
 
 							break;
