@@ -152,7 +152,7 @@ namespace CALRIBEX.DB.JSON
 								break;
 							}
 
-							List<string> removeScrobbles = new List<string>();
+							List<string> failedScrobbles = new List<string>();
 							var scrobbleData = (Dictionary<int, List<string>>)HttpRuntime.Cache["Scrobble"];
 
 							if (scrobbleData.ContainsKey(this.UserId))
@@ -173,17 +173,17 @@ namespace CALRIBEX.DB.JSON
 
 									if (values[0] != "OK")
 									{
-										removeScrobbles.Add(scrobble);
+										failedScrobbles.Add(scrobble);
 									}
 								}
 
-								if (removeScrobbles.Count == 0)
+								if (failedScrobbles.Count == 0)
 								{
 									scrobbleData.Remove(this.UserId);
 								}
 								else
 								{
-									scrobbleData[this.UserId] = removeScrobbles;
+									scrobbleData[this.UserId] = failedScrobbles;
 								}
 
 								HttpRuntime.Cache.Insert("Scrobble", scrobbleData);
