@@ -108,7 +108,7 @@ namespace CALRIBEX.DB.JSON
 
 			var ss = "";
 			var nurl = "";
-			var ns2 = "";
+			var surl = "";
 			var sm = "";
 
 			switch (status)
@@ -117,7 +117,7 @@ namespace CALRIBEX.DB.JSON
 
 					ss = values[1];
 					nurl = values[2];
-					ns2 = values[3];
+					surl = values[3];
 
 					if(mode == "nowplaying")
 					{
@@ -129,7 +129,7 @@ namespace CALRIBEX.DB.JSON
 
 						try
 						{
-							response = c.UploadString(ns2 + "?s=" + ss + sm, "POST", "");
+							response = c.UploadString(surl + "?s=" + ss + sm, "POST", "");
 						}
 						catch
 						{
@@ -163,7 +163,7 @@ namespace CALRIBEX.DB.JSON
 								{
 									try
 									{
-										response = c.UploadString(ns2 + "?s=" + ss + scrobble, "POST", "");
+										response = c.UploadString(surl + "?s=" + ss + scrobble, "POST", "");
 									}
 									catch
 									{
