@@ -182,11 +182,11 @@ namespace CALRIBEX.DB.JSON
 							// Ignore duplicates
 							if (!list.ContainsKey(name))
 							{
-								list.Add(name, match * (double)artistKVP.Value);
+								list.Add(name, match * artistKVP.Value);
 							}
 							else
 							{
-								list[name] += match * (double)artistKVP.Value;
+								list[name] += match * artistKVP.Value;
 							}
 							
 							if (count >= 9)

@@ -14,7 +14,7 @@ public class Session : System.Web.UI.Page {
 		} else {
 			int h = int.Parse( Request.QueryString["h"] );
 			Response.Cookies[k].Value = v;
-			Response.Cookies[k].Expires = DateTime.Now.AddHours( (double)h );
+			Response.Cookies[k].Expires = DateTime.Now.AddHours( h );
 		} // if
 
 		Response.ContentType = "text/plain";
