@@ -227,8 +227,7 @@ namespace CALRIBEX.DB.JSON {
 			if (str == null) {
 				return "";
 			}
-			str = str.Replace("\\", "\\\\").Replace("\"", "\\\"");
-			return str;
+			return str.Replace("\\", "\\\\").Replace("\"", "\\\"");
 		}
 	}
 }

@@ -244,8 +244,7 @@ namespace CALRIBEX.DB.JSON
 
 			var ts = d1.Subtract(d2);
 
-			var ns = (((ts.Days * 24 + ts.Hours) * 60 + ts.Minutes) * 60 + ts.Seconds);
-			return ns;
+			return ((ts.Days * 24 + ts.Hours) * 60 + ts.Minutes) * 60 + ts.Seconds;
 		}
 	}
 }
