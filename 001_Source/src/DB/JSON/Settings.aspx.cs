@@ -33,7 +33,7 @@ namespace CALRIBEX.DB.JSON
 							if (rdr.Read())
 							{
 								sb.Append("\"LastFmUser\":\"" + rdr["LastFmUser"].ToString() + "\",");
-								sb.Append("\"LastFmPassword\":\"" + "" + "\",");
+								sb.Append("\"LastFmPassword\":\"\",");
 								sb.Append("\"LastFmEnabled\":" + (Convert.ToInt32(rdr["LastFmEnabled"]) == 1).ToString().ToLower() + ",");
 								sb.Append("\"Theme\":\"" + rdr["Theme"].ToString() + "\"");
 							}
