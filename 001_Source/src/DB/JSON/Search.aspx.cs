@@ -13,9 +13,9 @@ namespace CALRIBEX.DB.JSON
 			string order = Request.QueryString["o"];
 			StringBuilder sb = new StringBuilder("{");
 
-			using(CALRIBEX.DB.Access.SqliteServer m_Sqlite = new CALRIBEX.DB.Access.SqliteServer("Default", true))
+			using(CALRIBEX.DB.Access.SqliteServer db = new CALRIBEX.DB.Access.SqliteServer("Default", true))
 			{
-				using(SqliteDataReader dr = m_Sqlite.GetDataReader(
+				using(SqliteDataReader dr = db.GetDataReader(
 					"SELECT ArtistId, ArtistName FROM tblArtist WHERE ArtistName LIKE '%" + query + "%';" +
 					"SELECT AlbumId, AlbumName FROM tblAlbum WHERE AlbumName LIKE '%" + query + "%';" +
 					"SELECT TrackId, TrackName FROM tblTrack WHERE TrackName LIKE '%" + query + "%'"
