@@ -24,13 +24,13 @@ public class Flickr : System.Web.UI.Page {
 			FlickrNet.Sizes sz = f.PhotosGetSizes( s.PhotoCollection[i].PhotoId );
 
 			string largest = null;
-			int largestArea = 0;
+			int largestSide = 0;
 			for( int j = 0; j < sz.SizeCollection.Length; j++ ) {
 				if( sz.SizeCollection[j].Width > 450 || sz.SizeCollection[j].Height > 450 ) {
 					if( sz.SizeCollection[j].Width < 1200 && sz.SizeCollection[j].Height < 1200 ) {
-						if( sz.SizeCollection[j].Width > largestArea || sz.SizeCollection[j].Height > largestArea ) {
+						if( sz.SizeCollection[j].Width > largestSide || sz.SizeCollection[j].Height > largestSide ) {
 							largest = sz.SizeCollection[j].Source;
-							largestArea = sz.SizeCollection[j].Width > sz.SizeCollection[j].Height ? sz.SizeCollection[j].Width : sz.SizeCollection[j].Height;
+							largestSide = sz.SizeCollection[j].Width > sz.SizeCollection[j].Height ? sz.SizeCollection[j].Width : sz.SizeCollection[j].Height;
 						}
 					}
 				}
