@@ -74,7 +74,6 @@ namespace CALRIBEX.Abstraction
             m_Name = name;
             m_CoverFront = coverFront;
             m_ReleaseYear = releaseyear;
-            m_CoverFront = CoverFront;
 
             m_Tracks = new List<Track>();
         }
@@ -85,7 +84,6 @@ namespace CALRIBEX.Abstraction
             m_Name = name;
             m_CoverFront = coverFront;
             m_ReleaseYear = releaseyear;
-            m_CoverFront = CoverFront;
 
             m_Duration = duration;
             m_Tracks = new List<Track>();
