@@ -810,7 +810,7 @@ namespace CALRIBEX.DB
             {
                 saltBytes = Convert.FromBase64String(definedSalt);
             }
-            MD5 sha1 = new MD5CryptoServiceProvider();
+            MD5 md5 = new MD5CryptoServiceProvider();
 
             UTF8Encoding encoding = new UTF8Encoding();
             byte[] passwordBytes = encoding.GetBytes(password);
@@ -818,7 +818,7 @@ namespace CALRIBEX.DB
             byte[] passwordSaltBytes = new byte[saltBytes.Length + passwordBytes.Length];
             Array.Copy(passwordBytes, passwordSaltBytes, passwordBytes.Length);
             Array.Copy(saltBytes, 0, passwordSaltBytes, passwordBytes.Length, saltBytes.Length);
-            byte[] cryptBytes = sha1.ComputeHash(passwordSaltBytes);
+            byte[] cryptBytes = md5.ComputeHash(passwordSaltBytes);
 
             salt = Convert.ToBase64String(saltBytes);
             return Convert.ToBase64String(cryptBytes);
