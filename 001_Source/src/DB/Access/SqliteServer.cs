@@ -102,14 +102,14 @@ namespace CALRIBEX.DB.Access
 
             if (m_IsOpen)
             {
-                using (SqliteCommand m_Command = new SqliteCommand())
+                using (SqliteCommand command = new SqliteCommand())
                 {
                     try
                     {
-                        m_Command.CommandText = ToSqliteCommandString(Sqlite, parameters);
-                        m_Command.Connection = m_Connection;
+                        command.CommandText = ToSqliteCommandString(Sqlite, parameters);
+                        command.Connection = m_Connection;
 
-                        Result = m_Command.ExecuteScalar();
+                        Result = command.ExecuteScalar();
                     }
                     catch (SqliteException ex)
                     {     
@@ -141,18 +141,18 @@ namespace CALRIBEX.DB.Access
         /// </summary>
         public SqliteDataReader GetDataReader(string Sqlite, CommandBehavior behavior, params object[] parameters)
         {
-            SqliteDataReader m_DataReader = null;
+            SqliteDataReader reader = null;
 
             if (m_IsOpen)
             {
-                using (SqliteCommand m_Command = new SqliteCommand())
+                using (SqliteCommand command = new SqliteCommand())
                 {
                     try
                     {
-                        m_Command.CommandText = ToSqliteCommandString(Sqlite, parameters);
-                        m_Command.Connection = m_Connection;
+                        command.CommandText = ToSqliteCommandString(Sqlite, parameters);
+                        command.Connection = m_Connection;
 
-                        m_DataReader = m_Command.ExecuteReader(behavior);
+                        reader = command.ExecuteReader(behavior);
                     }
                     catch (SqliteException ex)
                     {
@@ -161,7 +161,7 @@ namespace CALRIBEX.DB.Access
                 }
             }
 
-            return m_DataReader;
+            return reader;
         }
 
         /// <summary>
@@ -169,8 +169,8 @@ namespace CALRIBEX.DB.Access
         /// </summary>
         public DataSet GetDataSet(string Sqlite, params object[] parameters)
         {   
-            DataSet m_DataSet = new DataSet();
-            m_DataSet.Locale = CultureInfo.InvariantCulture;
+            DataSet dataSet = new DataSet();
+            dataSet.Locale = CultureInfo.InvariantCulture;
 
             SqliteDataAdapter da = null;
 
@@ -179,7 +179,7 @@ namespace CALRIBEX.DB.Access
                 try
                 {
                     da = new SqliteDataAdapter(ToSqliteCommandString(Sqlite, parameters), m_Connection);
-                    da.Fill(m_DataSet);
+                    da.Fill(dataSet);
                 }
                 catch (SqliteException ex)
                 {
@@ -195,7 +195,7 @@ namespace CALRIBEX.DB.Access
                 }
             }
 
-            return m_DataSet;
+            return dataSet;
         }
 
         /// <summary>
@@ -203,15 +203,15 @@ namespace CALRIBEX.DB.Access
         /// </summary> 
         public DataTable GetDataTable(string Sqlite, params object[] parameters)
         {
-            DataTable m_DataTable = new DataTable();
-            SqliteDataReader m_DataReader = null;
+            DataTable dataTable = new DataTable();
+            SqliteDataReader reader = null;
 
             if (m_IsOpen)
             {
                 try
                 {
-                    m_DataReader = GetDataReader(Sqlite, parameters);
-                    m_DataTable.Load(m_DataReader);
+                    reader = GetDataReader(Sqlite, parameters);
+                    dataTable.Load(reader);
                 }
                 catch (SqliteException ex)
                 {
@@ -219,15 +219,15 @@ namespace CALRIBEX.DB.Access
                 }
                 finally
                 {
-                    if (m_DataReader != null)
+                    if (reader != null)
                     {
-                        m_DataReader.Dispose();
-                        m_DataReader = null;
+                        reader.Dispose();
+                        reader = null;
                     }
                 }
             }
 
-            return m_DataTable;
+            return dataTable;
         }
 
         public string ToSqliteCommandString(string Sqlite, bool ol, params object[] parameters)
