@@ -169,13 +169,13 @@ namespace CALRIBEX.DB.Access
             DataSet ds = new DataSet();
             // Use the invariant culture by default
             ds.Locale = CultureInfo.InvariantCulture;
-            SQLiteDataAdapter data_da_dp = null;
+            SQLiteDataAdapter da = null;
             if (m_IsOpen)
             {
                 try
                 {
-                    data_da_dp = new SQLiteDataAdapter(ToSQLiteCommandString(SQLite, parameters), m_Connection);
-                    data_da_dp.Fill(ds);
+                    da = new SQLiteDataAdapter(ToSQLiteCommandString(SQLite, parameters), m_Connection);
+                    da.Fill(ds);
                 }
                 catch (SQLiteException e)
                 {
@@ -183,10 +183,10 @@ namespace CALRIBEX.DB.Access
                 }
                 finally
                 {
-                    if (data_da_dp != null)
+                    if (da != null)
                     {
-                        data_da_dp.Dispose();
-                        data_da_dp = null;
+                        da.Dispose();
+                        da = null;
                     }
                 }
             }
