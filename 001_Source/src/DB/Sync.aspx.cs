@@ -24,9 +24,9 @@ namespace CALRIBEX.DB
 			string mode = Request.QueryString["a"];
 
 			//Get all the shares and store them in the shares List
-			using(CALRIBEX.DB.Access.SqliteServer m_Sqlite = new CALRIBEX.DB.Access.SqliteServer("Default", true))
+			using(CALRIBEX.DB.Access.SqliteServer db = new CALRIBEX.DB.Access.SqliteServer("Default", true))
 			{
-				using(SqliteDataReader dr = m_Sqlite.GetDataReader("SELECT * FROM tblShares ORDER BY SharePriority DESC"))
+				using(SqliteDataReader dr = db.GetDataReader("SELECT * FROM tblShares ORDER BY SharePriority DESC"))
 				{
 					while(dr.Read())
 					{
@@ -106,9 +106,9 @@ namespace CALRIBEX.DB
 				Response.Write("Sync Finished<br/>");
 			}
 
-			using(CALRIBEX.DB.Access.SqliteServer m_Sqlite = new CALRIBEX.DB.Access.SqliteServer("Default", true))
+			using(CALRIBEX.DB.Access.SqliteServer db = new CALRIBEX.DB.Access.SqliteServer("Default", true))
 			{
-				m_Sqlite.Execute("UPDATE tblShares SET DateSynched = '{0}' WHERE ShareEnabled = 1", 
+				db.Execute("UPDATE tblShares SET DateSynched = '{0}' WHERE ShareEnabled = 1", 
 					DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 			}
 			System.Web.HttpResponse.RemoveOutputCacheItem("/Browse.aspx");
@@ -116,9 +116,9 @@ namespace CALRIBEX.DB
 
 		public void ClearDB()
 		{
-			using(CALRIBEX.DB.Access.SqliteServer m_Server = new CALRIBEX.DB.Access.SqliteServer("Default", true))
+			using(CALRIBEX.DB.Access.SqliteServer server = new CALRIBEX.DB.Access.SqliteServer("Default", true))
 			{
-				m_Server.Execute("DELETE FROM tblTrack;" + 
+				server.Execute("DELETE FROM tblTrack;" + 
 					"DELETE FROM tblAlbum;" + 
 					"DELETE FROM tblArtist;" + 
 					"DELETE FROM tblHistory;" + 
@@ -132,9 +132,9 @@ namespace CALRIBEX.DB
 		{
 			CALRIBEX.Abstraction.Library library = new CALRIBEX.Abstraction.Library();
 
-			using(CALRIBEX.DB.Access.SqliteServer m_Server = new CALRIBEX.DB.Access.SqliteServer("Default", true))
+			using(CALRIBEX.DB.Access.SqliteServer server = new CALRIBEX.DB.Access.SqliteServer("Default", true))
 			{
-				using(SqliteDataReader dr = m_Server.GetDataReader("SELECT * FROM tblArtist;SELECT * FROM tblAlbum;SELECT * FROM tblTrack"))
+				using(SqliteDataReader dr = server.GetDataReader("SELECT * FROM tblArtist;SELECT * FROM tblAlbum;SELECT * FROM tblTrack"))
 				{
 					while(dr.Read())
 					{
@@ -292,7 +292,7 @@ namespace CALRIBEX.DB
 		public void UpdateDB(ref CALRIBEX.Abstraction.Library library)
 		{
 			StringBuilder sb = new StringBuilder();
-			using(CALRIBEX.DB.Access.SqliteServer m_Server = new CALRIBEX.DB.Access.SqliteServer("Default", true))
+			using(CALRIBEX.DB.Access.SqliteServer server = new CALRIBEX.DB.Access.SqliteServer("Default", true))
 			{
 				foreach(CALRIBEX.Abstraction.Artist a in library.Artists)
 				{
@@ -304,14 +304,14 @@ namespace CALRIBEX.DB
 					{
 						if(a.Id == 0)
 						{
-							a.Id = m_Server.Execute("INSERT INTO tblArtist(ArtistName, ArtistGenre) " +
+							a.Id = server.Execute("INSERT INTO tblArtist(ArtistName, ArtistGenre) " +
 							           "VALUES('{0}', '{1}');SELECT last_insert_rowid()",
 							           a.Name,
 							           a.Genre);
 						}
 						else if(a.IsDirty)
 						{
-							m_Server.Execute("UPDATE tblArtist SET ArtistName = '{0}', ArtistGenre = '{1}' " +
+							server.Execute("UPDATE tblArtist SET ArtistName = '{0}', ArtistGenre = '{1}' " +
 							           "WHERE ArtistId = {2}",
 							           a.Name,
 							           a.Genre,
@@ -331,7 +331,7 @@ namespace CALRIBEX.DB
 						{
 							if(b.Id == 0)
 							{
-								b.Id = m_Server.Execute("INSERT INTO tblAlbum(ArtistId, AlbumName, AlbumReleaseYear, AlbumHasCover) " +
+								b.Id = server.Execute("INSERT INTO tblAlbum(ArtistId, AlbumName, AlbumReleaseYear, AlbumHasCover) " +
 									   "VALUES({0}, '{1}', {2}, {3});SELECT last_insert_rowid()",
 									   a.Id,
 									   b.Name,
@@ -340,7 +340,7 @@ namespace CALRIBEX.DB
 							}
 							else if(b.IsDirty)
 							{
-								m_Server.Execute("UPDATE tblAlbum SET AlbumName = '{0}', AlbumReleaseYear = {1} " +
+								server.Execute("UPDATE tblAlbum SET AlbumName = '{0}', AlbumReleaseYear = {1} " +
 									   "WHERE AlbumId = {2}",
 									   b.Name,
 									   b.ReleaseYear,
@@ -358,7 +358,7 @@ namespace CALRIBEX.DB
 						{
 							if(t.Id == 0)
 							{
-								sb.Append(m_Server.ToSqliteCommandString(
+								sb.Append(server.ToSqliteCommandString(
 								   "INSERT INTO tblTrack(ArtistId, AlbumId, TrackName, TrackArtist, TrackFile, TrackDuration, TrackPlayCount, TrackNumber, ShareId) " +
 								   "VALUES({0}, {1}, '{2}', '{3}', '{4}', {5}, {6}, {7}, {8});",
 								   true,
@@ -374,7 +374,7 @@ namespace CALRIBEX.DB
 							}
 							else if(t.IsDirty)
 							{
-								sb.Append(m_Server.ToSqliteCommandString(
+								sb.Append(server.ToSqliteCommandString(
 								  	"UPDATE tblTrack SET TrackName = '{0}', TrackArtist = '{1}', TrackFile = '{2}', TrackDuration = {3}, TrackNumber = {4}, ShareId = {5} WHERE TrackId = {6};",
   									true,
 									t.Name,
@@ -446,7 +446,7 @@ namespace CALRIBEX.DB
 							sb.Append("COMMIT TRANSACTION;");
 							try
 							{
-								m_Server.Execute(sb.ToString());
+								server.Execute(sb.ToString());
 							}
 							catch (Exception e)
 							{
@@ -455,7 +455,7 @@ namespace CALRIBEX.DB
 
 							if(foundCover)
 							{
-								m_Server.Execute("UPDATE tblAlbum SET AlbumHasCover = 1 WHERE AlbumId = " + b.Id);
+								server.Execute("UPDATE tblAlbum SET AlbumHasCover = 1 WHERE AlbumId = " + b.Id);
 							}
 						}
 					}
@@ -485,7 +485,7 @@ namespace CALRIBEX.DB
 				}
 			}
 
-			using (CALRIBEX.DB.Access.SqliteServer m_Server = new CALRIBEX.DB.Access.SqliteServer("Default", true))
+			using (CALRIBEX.DB.Access.SqliteServer server = new CALRIBEX.DB.Access.SqliteServer("Default", true))
 			{
 				foreach (CALRIBEX.Abstraction.Artist a in library.Artists)
 				{
@@ -496,7 +496,7 @@ namespace CALRIBEX.DB
 							//check if file exists
                             if (!System.IO.File.Exists(t.FilePath) || t.Delete)
 							{
-								m_Server.Execute("DELETE FROM tblTrack WHERE TrackId = {0}", t.Id);
+								server.Execute("DELETE FROM tblTrack WHERE TrackId = {0}", t.Id);
 							}
 						}
 					}

@@ -19,10 +19,10 @@ namespace CALRIBEX.DB
 			{
 				case "trackplayed":
 					int trackPlayed = Convert.ToInt32(Request["tp"]);
-					using(CALRIBEX.DB.Access.SqliteServer m_Sqlite = new CALRIBEX.DB.Access.SqliteServer("Default", true))
+					using(CALRIBEX.DB.Access.SqliteServer db = new CALRIBEX.DB.Access.SqliteServer("Default", true))
 					{
 						int trackLength = 10000;
-						using(SqliteDataReader dr = m_Sqlite.GetDataReader("SELECT TrackDuration FROM tblTrack WHERE TrackId = {0}", trackId))
+						using(SqliteDataReader dr = db.GetDataReader("SELECT TrackDuration FROM tblTrack WHERE TrackId = {0}", trackId))
 						{
 							if(dr.Read())
 							{
@@ -35,13 +35,13 @@ namespace CALRIBEX.DB
 
 						if(trackPlayed > secThreshold)
 						{
-							m_Sqlite.Execute("UPDATE tblTrack SET TrackPlayCount = (TrackPlayCount + 1) WHERE TrackId = {0}", trackId);
+							db.Execute("UPDATE tblTrack SET TrackPlayCount = (TrackPlayCount + 1) WHERE TrackId = {0}", trackId);
 
 							MOMDB.AddToHistory(this.UserId, Int32.Parse(id));
 
 							if(ConfigurationManager.AppSettings["SharedRemoveTrack"] == "Played")
 							{
-								m_Sqlite.Execute("DELETE FROM tblPlaylistShared WHERE TrackId = {0}", trackId);
+								db.Execute("DELETE FROM tblPlaylistShared WHERE TrackId = {0}", trackId);
 								sb.Append("Removed:" + id + ",");
 							}
 
@@ -57,16 +57,16 @@ namespace CALRIBEX.DB
 					string rating = Request.QueryString["r"];
 					int trackRating;
 					Int32.TryParse(rating, out trackRating);
-					using (CALRIBEX.DB.Access.SqliteServer m_Sqlite = new CALRIBEX.DB.Access.SqliteServer("Default", true))
+					using (CALRIBEX.DB.Access.SqliteServer db = new CALRIBEX.DB.Access.SqliteServer("Default", true))
 					{
-						m_Sqlite.Execute("UPDATE tblTrack SET TrackRating = {0} WHERE TrackId = {1}", trackRating, trackId);
+						db.Execute("UPDATE tblTrack SET TrackRating = {0} WHERE TrackId = {1}", trackRating, trackId);
 					}
 					sb.Append("\"status\":\"OK\"");
 					break;
 				case "trackdisablecheck":
-					using(CALRIBEX.DB.Access.SqliteServer m_Server = new CALRIBEX.DB.Access.SqliteServer("Default", true))
+					using(CALRIBEX.DB.Access.SqliteServer server = new CALRIBEX.DB.Access.SqliteServer("Default", true))
 					{
-						using(SqliteDataReader dr = m_Server.GetDataReader("SELECT tblTrack.TrackName, tblShares.ShareName FROM tblTrack INNER JOIN tblShares ON tblTrack.ShareId = tblShares.ShareId WHERE tblTrack.TrackId = {0}", trackId))
+						using(SqliteDataReader dr = server.GetDataReader("SELECT tblTrack.TrackName, tblShares.ShareName FROM tblTrack INNER JOIN tblShares ON tblTrack.ShareId = tblShares.ShareId WHERE tblTrack.TrackId = {0}", trackId))
 						{
 							if (dr.Read())
 							{
@@ -76,9 +76,9 @@ namespace CALRIBEX.DB
 					}
 					break;
 				case "trackdisable":
-					using(CALRIBEX.DB.Access.SqliteServer m_Server = new CALRIBEX.DB.Access.SqliteServer("Default", true))
+					using(CALRIBEX.DB.Access.SqliteServer server = new CALRIBEX.DB.Access.SqliteServer("Default", true))
 					{
-						m_Server.Execute("UPDATE tblTrack SET TrackDisabled = 1 WHERE TrackId = {0}", trackId);
+						server.Execute("UPDATE tblTrack SET TrackDisabled = 1 WHERE TrackId = {0}", trackId);
 					}
 					break;
 			}
