@@ -224,7 +224,7 @@ namespace CALRIBEX.DB
 					{
 						//Abstraction vars
 						string artistName;
-						string artistName2 = "";
+						string trackArtist = "";
 						string artistGenre;
 						string albumName;
 						int albumReleaseYear;
@@ -247,7 +247,7 @@ namespace CALRIBEX.DB
 						if(!String.IsNullOrEmpty(tags.Tag.FirstAlbumArtist) && tags.Tag.FirstAlbumArtist.ToLower() != artistName.ToLower())
 						{
 							artistName = this.FixThe(tags.Tag.FirstAlbumArtist);
-							artistName2 = this.FixThe(tags.Tag.FirstPerformer);
+							trackArtist = this.FixThe(tags.Tag.FirstPerformer);
 						}
 						artistGenre = tags.Tag.FirstGenre;
 
@@ -273,7 +273,7 @@ namespace CALRIBEX.DB
 						library.AddTrack(
 							new CALRIBEX.Abstraction.Artist(0, artistName, artistGenre),
 							new CALRIBEX.Abstraction.Album(0, albumName, "", albumReleaseYear),
-							new CALRIBEX.Abstraction.Track(0, trackNumber, trackName, artistName2, f.FullName, trackDuration, 0, 0, shareId),
+							new CALRIBEX.Abstraction.Track(0, trackNumber, trackName, trackArtist, f.FullName, trackDuration, 0, 0, shareId),
 							modified);
 
 						trackNumCounter++;
