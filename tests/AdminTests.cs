@@ -32,6 +32,10 @@ namespace CALRIBEX.Tests
             b.Get("DB/Shares.aspx");
             b.Submit("Button1", "txtName", "AdminRoot", "txtPath", root + "/", "txtPriority", "7");
             int rootId = Convert.ToInt32(site.Sql("SELECT ShareId FROM tblShares WHERE ShareDirectory = '" + root + "' AND ShareParentId = 0 AND SharePriority = 7").Single()["ShareId"]);
+            // a folder beside it whose name begins with its name is no child of it
+            b.Submit("Button1", "txtName", "AdminSibling", "txtPath", root + "-old", "txtPriority", "1");
+            Assert.Equal(0L, Scalar(site, "SELECT ShareParentId FROM tblShares WHERE ShareDirectory = '" + root + "-old'"));
+            Click(b, root + "-old", "Delete");
             b.Get("DB/Sync.aspx");
             var track = site.Sql("SELECT TrackId, ShareId FROM tblTrack WHERE TrackName = 'Share Song'").Single();
             Assert.Equal(rootId, Convert.ToInt32(track["ShareId"]));
@@ -116,17 +120,20 @@ namespace CALRIBEX.Tests
             Assert.Contains("syntax error", b.Html);
         }
 
-        [Fact]
-        public void UpgradeFrom110AddsLyricsAndSettings()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void UpgradeFrom110AddsLyricsAndSettings(bool lyricsColumnMissing)
         {
             using (var old = SiteFixture.Copy(site.Root, s =>
             {
-                s.Sql("ALTER TABLE tblTrack DROP COLUMN TrackLyric");
+                if (lyricsColumnMissing) s.Sql("ALTER TABLE tblTrack DROP COLUMN TrackLyric");
                 s.EditConfig(config => Regex.Replace(Regex.Replace(config, "<add key=\"CacheLyrics\"[^>]*>", ""), "(key=\"CurrentVersion\" value=)\"[^\"]*\"", "$1\"1.1.0\""));
             }))
             {
                 Assert.Contains("Found version 1.1.0 of M.O.M<br/>Upgrade complete", old.Admin.Get("Upgrade.aspx"));
                 Assert.Equal(1L, Scalar(old, "SELECT COUNT(*) FROM pragma_table_info('tblTrack') WHERE name = 'TrackLyric'"));
+                Assert.Equal(1L, Scalar(old, "SELECT COUNT(*) FROM sqlite_master WHERE name = 'idxTrackLyric'"));
                 var config = File.ReadAllText(Path.Combine(old.Root, "Web.config"));
                 Assert.Matches("key=\"CacheLyrics\" value=\"true\"", config);
                 Assert.Matches("key=\"CurrentVersion\" value=\"1.1.1.0\"", config);

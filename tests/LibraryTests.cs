@@ -127,6 +127,11 @@ namespace CALRIBEX.Tests
             Assert.Contains("href=\"Browse.aspx?t=artist&amp;g=Rock\"", html);
             Assert.Contains("href=\"Browse.aspx?t=album&amp;g=Jazz\"", html);
             Assert.Contains("<td>Libtronica</td>", html);
+            // a day or more keeps its hours, even when they are none
+            site.Sql("INSERT INTO tblArtist(ArtistName, ArtistGenre, ArtistDuration) VALUES('Lib Marathon', 'Marathon', 86525)");
+            site.Sql("INSERT INTO tblAlbum(ArtistId, AlbumName, AlbumReleaseYear) SELECT ArtistId, 'Marathon Album', 2001 FROM tblArtist WHERE ArtistName = 'Lib Marathon'");
+            Assert.Matches("<td>Marathon</td>.*?<td>01:00:02:05</td>", Regex.Replace(site.Admin.Get("Browse.aspx?t=genre"), "\\s+", " "));
+            Assert.Contains("01:00:02:05", site.Admin.Get("Browse.aspx?t=artist&g=Marathon"));
         }
 
         [Fact]

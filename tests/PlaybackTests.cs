@@ -143,6 +143,8 @@ namespace CALRIBEX.Tests
             Assert.Equal(new[] { come, some }, Ids("t=albumtracks&id=" + abbey));
             Assert.Empty(Ids("t=albumtracks&id=" + abbey + "&r=4"));
             Assert.Equal(new[] { come }, Ids("t=artist&id=" + beatles));
+            Assert.Empty(Json(site.Admin, "DB/JSON/Load.aspx?t=tracks&id=999999").GetProperty("result").EnumerateArray());
+            Assert.Empty(Json(site.Admin, "DB/JSON/Load.aspx?t=album&id=999999").GetProperty("result").EnumerateArray());
 
             var album = Json(site.Admin, "DB/JSON/Load.aspx?t=album&id=" + abbey).GetProperty("result")[0];
             Assert.Equal("Abbey Road", album.GetProperty("name").GetString());
@@ -180,9 +182,11 @@ namespace CALRIBEX.Tests
             Assert.Equal("So What", loaded.GetProperty("name").GetString());
             Assert.Equal("Miles Davis", loaded.GetProperty("artistName").GetString());
             OwnTracks();
-            var live = Json(site.Admin, "DB/JSON/Playlist.aspx?a=save&n=" + Uri.EscapeDataString("Issue5 \"Live\"") + "&s=false&tid=" + Id(Live)).GetProperty("id").GetInt32();
+            var live = Json(site.Admin, "DB/JSON/Playlist.aspx?a=save&n=" + Uri.EscapeDataString("Issue5 \"Live\" {2}") + "&s=false&tid=" + Id(Live)).GetProperty("id").GetInt32();
             Assert.Equal(Live, Json(site.Admin, "DB/JSON/Playlist.aspx?a=load&id=" + live).GetProperty("result")[0].GetProperty("name").GetString());
-            Assert.Contains(Json(site.Admin, "DB/JSON/Playlist.aspx?a=get").GetProperty("result").EnumerateArray(), p => p.GetProperty("name").GetString() == "Issue5 \"Live\"");
+            Assert.Contains(Json(site.Admin, "DB/JSON/Playlist.aspx?a=get").GetProperty("result").EnumerateArray(), p => p.GetProperty("name").GetString() == "Issue5 \"Live\" {2}");
+            Assert.Equal(id, Json(site.Admin, "DB/JSON/Playlist.aspx?a=save&id=" + id + "&n=Issue5 List&s=false&tid=").GetProperty("id").GetInt32().ToString());
+            Assert.Equal("", tracks(id));
 
             Assert.Contains("OK", site.Admin.Get("DB/JSON/Playlist.aspx?a=delete&id=" + id));
             Assert.Empty(site.Sql("SELECT PlaylistId FROM tblPlaylist WHERE PlaylistId = " + id));
@@ -247,7 +251,7 @@ namespace CALRIBEX.Tests
         public void SettingsSaveLastFmEncryptedAndSignInReadsItBack()
         {
             var user = User5();
-            user.Get("DB/JSON/Settings.aspx?a=save&LastFmUser=o'issue5&LastFmPassword=" + Uri.EscapeDataString(" pass|word ") + "&LastFmEnabled=true");
+            user.Get("DB/JSON/Settings.aspx?a=save&LastFmUser=" + Uri.EscapeDataString("o'issue5 \"fm\"") + "&LastFmPassword=" + Uri.EscapeDataString(" pass|word ") + "&LastFmEnabled=true");
             var stored = Cell("SELECT LastFmPasswordCrypt FROM tblUser WHERE UserName = 'issue5user'").ToString();
             var config = File.ReadAllText(Path.Combine(site.Root, "Web.config"));
             string Setting(string key) => Regex.Match(config, "key=\"" + key + "\" value=\"([^\"]*)\"").Groups[1].Value;
@@ -259,7 +263,7 @@ namespace CALRIBEX.Tests
             }
 
             var load = Json(user, "DB/JSON/Settings.aspx?a=load");
-            Assert.Equal("o'issue5", load.GetProperty("LastFmUser").GetString());
+            Assert.Equal("o'issue5 \"fm\"", load.GetProperty("LastFmUser").GetString());
             Assert.Equal("", load.GetProperty("LastFmPassword").GetString());
             Assert.True(load.GetProperty("LastFmEnabled").GetBoolean());
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text.Json;
 using Xunit;
 
 namespace CALRIBEX.Tests
@@ -52,6 +53,7 @@ namespace CALRIBEX.Tests
                 site.Admin.Get("DB/JSON/LastFm.aspx?ac=topalbums&a=Beatles, The"));
             Assert.Equal("{Result:['The Boxer','Cecilia']}", site.Admin.Get("DB/JSON/LastFm.aspx?ac=toptracks&a=" + Uri.EscapeDataString("Simon & Garfunkel")));
             Assert.Equal("{Result:[]}", site.Admin.Get("DB/JSON/LastFm.aspx?ac=similar&a=Nobody Known"));
+            Assert.Equal(10, site.Admin.Get("DB/JSON/LastFm.aspx?ac=topalbums&a=Frank Zappa").Split("{Album:").Length - 1);
         }
 
         [Fact]
@@ -68,21 +70,24 @@ namespace CALRIBEX.Tests
         [Fact]
         public void LyricsComeFromLyricWikiThenLyricsflyThenLyricWikiWithTheMovedAndAreStored()
         {
+            string Lyrics(long id) => JsonDocument.Parse(site.Admin.Get("DB/JSON/Lyrics.aspx?id=" + id)).RootElement.GetProperty("lyrics").GetString();
             var come = TrackId("Come Together");
-            var first = site.Admin.Get("DB/JSON/Lyrics.aspx?id=" + come);
-            Assert.Equal("{\"lyrics\":\"Here come old flat-top<br/>He come \\\"groovin'\\\" up slowly\"}", first);
+            var first = Lyrics(come);
+            Assert.Equal("Here come old flat-top<br/>He come \"groovin'\" up slowly", first);
             Assert.Equal("Here come old flat-top\nHe come \"groovin'\" up slowly", site.Sql("SELECT TrackLyric FROM tblTrack WHERE TrackId = " + come).Single()["TrackLyric"]);
-            Assert.Equal(first, site.Admin.Get("DB/JSON/Lyrics.aspx?id=" + come));
+            Assert.Equal(first, Lyrics(come));
 
             var blues = TrackId("Stand-In Blues");
-            Assert.Equal("{\"lyrics\":\"Every request goes round<br/>through the stand-in town\"}", site.Admin.Get("DB/JSON/Lyrics.aspx?id=" + blues));
-            Assert.Contains("Something in the way she moves<br/>", site.Admin.Get("DB/JSON/Lyrics.aspx?id=" + TrackId("Something")));
+            Assert.Equal("Every request goes round<br/>through the stand-in town", Lyrics(blues));
+            Assert.Contains("Something in the way she moves<br/>", Lyrics(TrackId("Something")));
 
-            // stored lyrics come back without asking the services
-            site.Sql("UPDATE tblTrack SET TrackLyric = 'Kept\nhere' WHERE TrackId = " + blues);
-            Assert.Equal("{\"lyrics\":\"Kept<br/>here\"}", site.Admin.Get("DB/JSON/Lyrics.aspx?id=" + blues));
+            // stored lyrics come back without asking the services, as text, whatever their line ends
+            site.Sql("UPDATE tblTrack SET TrackLyric = 'Kept\r\nhere\\there' WHERE TrackId = " + blues);
+            Assert.Equal("Kept\r<br/>here\\there", Lyrics(blues));
+            site.Admin.GetBytes("DB/JSON/Lyrics.aspx?id=" + blues, out HttpResponseMessage response);
+            Assert.Equal("text/plain", response.Content.Headers.ContentType.MediaType);
 
-            Assert.Equal("{\"lyrics\":\"No lyrics found.\"}", site.Admin.Get("DB/JSON/Lyrics.aspx?id=" + TrackId("So What")));
+            Assert.Equal("No lyrics found.", Lyrics(TrackId("So What")));
             Assert.Equal("", site.Sql("SELECT IFNULL(TrackLyric, '') AS L FROM tblTrack WHERE TrackName = 'So What'").Single()["L"]);
         }
 
@@ -102,6 +107,7 @@ namespace CALRIBEX.Tests
         {
             Assert.Equal("{\"status\":\"ModeNotSet\"}", site.Admin.Get("DB/JSON/Scrobble.aspx?id=1"));
             var b = LastFmAccount("calribex_fan", "scrobble me");
+            Assert.Equal("{\"status\":\"TrackNotFound\"}", b.Get("DB/JSON/Scrobble.aspx?mode=submit&id=999999&ts=" + Now + "&tp=40"));
             Assert.Equal("{\"status\":\"PlaytimeError\"}", b.Get("DB/JSON/Scrobble.aspx?mode=submit&id=" + TrackId("Come Together") + "&ts=" + Now + "&tp=20"));
             Assert.Equal("{\"status\":\"PlaytimeError\"}", b.Get("DB/JSON/Scrobble.aspx?mode=submit&id=" + TrackId("Stand-In Blues") + "&ts=" + Now + "&tp=10"));
 
@@ -146,6 +152,7 @@ namespace CALRIBEX.Tests
             Assert.Equal("{Result:[{ThumbUrl:'http://farm4.static.flickr.com/3001/5001_a1b2c3_s.jpg',LargeUrl:'http://farm4.static.flickr.com/3001/5001_a1b2c3_b.jpg',WebUrl:'http://www.flickr.com/photos/41@N01/5001/',Title:'Miles on stage'},"
                 + "{ThumbUrl:'http://farm4.static.flickr.com/3002/5002_d4e5f6_s.jpg',LargeUrl:'http://farm4.static.flickr.com/3002/5002_d4e5f6_o.jpg',WebUrl:'http://www.flickr.com/photos/42@N01/5002/',Title:'Miles\\' trumpet'}]}", photos);
             Assert.Equal("{Result:[]}", site.Admin.Get("DB/JSON/Flickr.aspx?a=Kind of Blue"));
+            Assert.EndsWith(",Title:'Zappa \\\\ Beefheart'}]}", site.Admin.Get("DB/JSON/Flickr.aspx?a=Frank Zappa"));
             Assert.Equal("{Result:[]}", site.Admin.Get("DB/JSON/Flickr.aspx?a=Nobody Known"));
         }
 

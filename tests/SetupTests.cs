@@ -50,8 +50,23 @@ namespace CALRIBEX.Tests
         {
             var file = Path.Combine(site.Music, "Sync Test", "Fresh", "01.mp3");
             Mp3.Write(file, "Sync Test Band", "Fresh", "First Light", "Pop", 1, 2001, 10);
+            // an untitled file is named after the file without its extension; a file with only an album artist is filed under it
+            Mp3.Write(Path.Combine(site.Music, "Sync Test", "Fresh", "Bonus_Cut.MP3"), "Sync Test Band", "Fresh", "", "Pop", 2, 2001, 10);
+            var albumArtistOnly = Path.Combine(site.Music, "Sync Test", "Fresh", "03.mp3");
+            Mp3.Write(albumArtistOnly, "Sync Test Band", "Fresh", "Dawn {Live}", "Pop", 3, 2001, 10);
+            using (var tags = TagLib.File.Create(albumArtistOnly)) { tags.Tag.Performers = new string[0]; tags.Tag.AlbumArtists = new[] { "Sync Test Band" }; tags.Save(); }
+            // files with no tags at all go under a nameless artist and album
+            foreach (var name in new[] { "Untagged_1.mp3", "Untagged_2.mp3" })
+            {
+                var untagged = Path.Combine(site.Music, "Sync Test", "Untagged", name);
+                Mp3.Write(untagged, "-", "-", "-", "Pop", 1, 2001, 10);
+                using (var tags = TagLib.File.Create(untagged)) { tags.RemoveTags(TagLib.TagTypes.AllTags); tags.Save(); }
+            }
             Assert.Contains("Sync Finished", site.Admin.Get("DB/Sync.aspx"));
             Assert.Single(site.Sql("SELECT TrackId FROM tblTrack WHERE TrackName = 'First Light'"));
+            Assert.Single(site.Sql("SELECT TrackId FROM tblTrack WHERE TrackName = 'Bonus Cut'"));
+            Assert.Equal(new object[] { "", "" }, site.Sql("SELECT ArtistName FROM tblTrack JOIN tblArtist USING (ArtistId) WHERE TrackName LIKE 'Untagged %'").Select(r => r["ArtistName"]));
+            Assert.Equal("Sync Test Band", site.Sql("SELECT ArtistName FROM tblTrack JOIN tblArtist USING (ArtistId) WHERE TrackName = 'Dawn {Live}'").Single()["ArtistName"]);
 
             Thread.Sleep(1100);
             using (var tags = TagLib.File.Create(file)) { tags.Tag.Title = "First Dawn"; tags.Save(); }

@@ -238,7 +238,6 @@ namespace CALRIBEX
                     try
                     {
                         db.Execute("ALTER TABLE tblTrack ADD COLUMN TrackLyric TEXT COLLATE NOCASE;");
-                        db.Execute("CREATE INDEX idxTrackLyric ON tblTrack (TrackLyric COLLATE NOCASE)");
                     }
                     catch (Exception ex)
                     {
@@ -247,6 +246,7 @@ namespace CALRIBEX
                             throw ex;
                         }
                     }
+                    db.Execute("CREATE INDEX IF NOT EXISTS idxTrackLyric ON tblTrack (TrackLyric COLLATE NOCASE)");
 
                     if (webConfig.AppSettings.Settings["CacheLyrics"] == null)
                     {

@@ -54,7 +54,7 @@ namespace CALRIBEX.Abstraction
                 string dur = "";
 
                 dur = t.Days > 0 ? t.Days.ToString().PadLeft(2, '0') + ":" : "";
-                dur += t.Hours > 0 ? t.Hours.ToString().PadLeft(2, '0') + ":" : "";
+                dur += t.Hours > 0 || t.Days > 0 ? t.Hours.ToString().PadLeft(2, '0') + ":" : "";
                 dur += t.Minutes.ToString().PadLeft(2, '0') + ":";
                 dur += t.Seconds.ToString().PadLeft(2, '0');
                 

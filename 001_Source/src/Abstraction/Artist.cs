@@ -59,7 +59,7 @@ namespace CALRIBEX.Abstraction
 				TimeSpan t = TimeSpan.FromSeconds(this.m_Duration);
 				string time = "";
 				time = (t.Days > 0) ? t.Days.ToString().PadLeft(2, '0') + ":" : "";
-				time += (t.Hours > 0) ? t.Hours.ToString().PadLeft(2, '0') + ":" : "";
+				time += (t.Hours > 0 || t.Days > 0) ? t.Hours.ToString().PadLeft(2, '0') + ":" : "";
 				time += t.Minutes.ToString().PadLeft(2, '0') + ":";
 				time += t.Seconds.ToString().PadLeft(2, '0');
 				return time;

@@ -24,6 +24,10 @@ namespace CALRIBEX.Abstraction
 			{
 				return m_Id;
 			}
+			set
+			{
+				m_Id = value;
+			}
 		}
 
 		public int ParentId

@@ -48,7 +48,7 @@ public class Track {
 			string s = "";
 
 			s = ts.Days > 0 ? ts.Days.ToString().PadLeft( 2, '0' ) + ":" : "";
-			s += ts.Hours > 0 ? ts.Hours.ToString().PadLeft( 2, '0' ) + ":" : "";
+			s += ts.Hours > 0 || ts.Days > 0 ? ts.Hours.ToString().PadLeft( 2, '0' ) + ":" : "";
 			s += ts.Minutes.ToString().PadLeft( 2, '0' ) + ":";
 			s += ts.Seconds.ToString().PadLeft( 2, '0' );
 

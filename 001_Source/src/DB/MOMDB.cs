@@ -932,7 +932,7 @@ namespace CALRIBEX.DB
 			List<Share> shares = GetShares();
 			foreach(Share item in shares)
 			{
-				if(item.ParentId == 0 && share.Path.Length > item.Path.Length && share.Path.StartsWith(item.Path, StringComparison.CurrentCultureIgnoreCase))
+				if(item.ParentId == 0 && share.Path.Length > item.Path.Length && share.Path.StartsWith(item.Path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.CurrentCultureIgnoreCase))
 				{
 					share.ParentId = item.Id;
 					break;
@@ -944,10 +944,11 @@ namespace CALRIBEX.DB
 				{
 					int id = sql.Execute("INSERT INTO tblShares(ShareParentId, ShareName, ShareDirectory, SharePriority, ShareEnabled) VALUES({0}, '{1}', '{2}', {3}, {4});SELECT last_insert_rowid()",
 						share.ParentId, share.Name, share.Path, share.Priority, share.Enabled);
+					share.Id = id;
 					//update the parents tracks
 					if(share.ParentId > 0)
 					{
-						sql.Execute("UPDATE tblTrack SET ShareId = {0} WHERE TrackFile LIKE '{1}%'", id, share.Path);
+						sql.Execute("UPDATE tblTrack SET ShareId = {0} WHERE TrackFile LIKE '{1}%'", id, share.Path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
 					}
 				}
 				else

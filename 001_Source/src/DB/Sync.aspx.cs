@@ -257,7 +257,7 @@ namespace CALRIBEX.DB
 						trackName = tags.Tag.Title;
 						if(String.IsNullOrEmpty(trackName))
 						{
-							trackName = f.Name.Replace(".mp3", "").Trim();
+							trackName = Path.GetFileNameWithoutExtension(f.Name).Trim();
 							trackName = trackName.Replace("_"," ");
 						}
 						trackNumber = Convert.ToInt32(tags.Tag.Track);
@@ -321,6 +321,10 @@ namespace CALRIBEX.DB
 					catch
 					{
 						Response.Write("Error updating artist: " + a.Name + "<br/>");
+					}
+					if(a.Id == 0)
+					{
+						continue;
 					}
 
 					foreach(CALRIBEX.Abstraction.Album b in a.Albums)
@@ -537,7 +541,7 @@ namespace CALRIBEX.DB
 		{
 			if(String.IsNullOrEmpty(name))
 			{
-				return name;
+				return "";
 			}
 
 			name = name.Trim();

@@ -36,7 +36,7 @@ namespace CALRIBEX.Utility {
 					thumb = image.GetThumbnailImage(newImageWidth, newImageHeight, ThumbnailCallback, IntPtr.Zero);
 					thumb.Save(context.Response.OutputStream, ImageFormat.Jpeg);
 				} finally {
-					thumb.Dispose();
+					if (thumb != null) thumb.Dispose();
 					image.Dispose();
 				}
 			}

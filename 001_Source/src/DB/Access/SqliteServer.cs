@@ -67,7 +67,6 @@ namespace CALRIBEX.DB.Access
                 }
                 catch (Exception ex)
                 {
-                    m_Connection = null;
                     m_IsOpen = false;
                     throw ex;
                 }
@@ -259,13 +258,11 @@ namespace CALRIBEX.DB.Access
                     else if (values[i] is String)
                     {
                         values[i] = values[i].ToString().Replace("'", "''");
-                        values[i] = values[i].ToString().Replace("{", "{{");
-                        values[i] = values[i].ToString().Replace("}", "}}");
                     }
                 }
             }
 
-            return String.Format(Sqlite, values);
+            return (values == null || values.Length == 0) ? Sqlite : String.Format(Sqlite, values);
         }
 
         #region IDisposable Members

@@ -65,7 +65,6 @@ namespace CALRIBEX.DB.Access
                 }
                 catch (Exception ex)
                 {
-                    m_Connection = null; 
                     m_IsOpen = false;
                     throw ex;
                 }

@@ -20,7 +20,7 @@ public class Flickr : System.Web.UI.Page {
 
 		System.Text.StringBuilder t = new System.Text.StringBuilder("{Result:[");
 		for( int i = 0; i < s.PhotoCollection.Length; i++ ) {
-			string title = s.PhotoCollection[i].Title.Replace( "'", @"\'" );
+			string title = s.PhotoCollection[i].Title.Replace( @"\", @"\\" ).Replace( "'", @"\'" ).Replace( "\r", @"\r" ).Replace( "\n", @"\n" );
 			FlickrNet.Sizes sz = f.PhotosGetSizes( s.PhotoCollection[i].PhotoId );
 
 			string largest = null;

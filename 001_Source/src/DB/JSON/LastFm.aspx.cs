@@ -47,7 +47,7 @@ namespace CALRIBEX.DB.JSON
 
 						result.Append("{Artist:'" + name + "',Image:'" + image + "',Url:'" + url + "'},");
 
-						if (count > 19)
+						if (count >= 19)
 						{
 							break;
 						}
@@ -89,7 +89,7 @@ namespace CALRIBEX.DB.JSON
 						
 						result.Append("{Album:'" + name + "',Image:'" + url + "'},");
 
-						if (count > 9)
+						if (count >= 9)
 						{
 							break;
 						}

@@ -56,7 +56,7 @@ namespace CALRIBEX.DB.JSON {
 								sb.Append("trackArtist:\"" + JsonFix(reader["TrackArtist"].ToString()) + "\"},");
 							}
 						}
-						if (paramvalue.Length > 0) {
+						if (sb[sb.Length - 1] == ',') {
 							sb.Remove(sb.Length - 1, 1);
 						}
 						break;
@@ -161,8 +161,10 @@ namespace CALRIBEX.DB.JSON {
 								}
 								i++;
 							}
-							sb.Remove(sb.Length - 1, 1);
-							sb.Append("]}");
+							if (i > 0) {
+								sb.Remove(sb.Length - 1, 1);
+								sb.Append("]}");
+							}
 						}
 						break;
 					case "directory":
@@ -227,7 +229,7 @@ namespace CALRIBEX.DB.JSON {
 			if (str == null) {
 				return "";
 			}
-			return str.Replace("\\", "\\\\").Replace("\"", "\\\"");
+			return HttpUtility.JavaScriptStringEncode(str);
 		}
 	}
 }

@@ -19,6 +19,8 @@ namespace CALRIBEX.DB.JSON
 
 			string lyrics = null;
 
+			this.Response.ContentType = "text/plain";
+
 			if (id > 0)
 			{
 				var track = MOMDB.GetTrack(id, true);
@@ -28,7 +30,7 @@ namespace CALRIBEX.DB.JSON
 
 				if (!string.IsNullOrEmpty(track.Lyric))
 				{
-					lyrics = track.Lyric.Replace("\n", "<br/>").Replace("\"", "\\\"");
+					lyrics = track.Lyric.Replace("\n", "<br/>");
 				}
 			}
 
@@ -43,8 +45,6 @@ namespace CALRIBEX.DB.JSON
 
 				song = song.Replace("/", " ");
 				song = song.Replace("&", " And ");
-
-				this.Response.ContentType = "text/plain";
 
 				lyrics = GetLyricsFromWiki(artist, song);
 
@@ -75,12 +75,12 @@ namespace CALRIBEX.DB.JSON
 				{
 					if (id > 0 && Boolean.Parse(System.Configuration.ConfigurationManager.AppSettings["CacheLyrics"]))
 					{
-						MOMDB.SaveLyrics(id, lyrics.Replace("<br/>", "\n").Replace("\\\"", "\""));
+						MOMDB.SaveLyrics(id, lyrics.Replace("<br/>", "\n"));
 					}
 				}
 			}
 
-			this.Response.Write("{\"lyrics\":\"" + lyrics + "\"}");
+			this.Response.Write("{\"lyrics\":\"" + HttpUtility.JavaScriptStringEncode(lyrics) + "\"}");
 		}
 
 		private string GetLyricsFromLyricsFly(string artist, string song)
@@ -103,7 +103,7 @@ namespace CALRIBEX.DB.JSON
 					if (lyricsNodes.Count > 0)
 					{
 						result = lyricsNodes[0].InnerText;
-						result = result.Replace("\n", "").Replace("[br]", "<br/>").Replace("\"", "\\\"");
+						result = result.Replace("\n", "").Replace("[br]", "<br/>");
 					}
 				}
 			}
@@ -132,7 +132,7 @@ namespace CALRIBEX.DB.JSON
 
                 if (lyricsResult != null && lyricsResult.lyrics.Trim().ToLower() != "not found")
 				{
-                    result = lyricsResult.lyrics.Replace("\n", "<br/>").Replace("\"", "\\\"");
+                    result = lyricsResult.lyrics.Replace("\n", "<br/>");
 				}
 			}
 

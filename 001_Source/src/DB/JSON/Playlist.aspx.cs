@@ -31,7 +31,7 @@ namespace CALRIBEX.DB.JSON
                         }
                         server.Execute("DELETE FROM tblPlaylistTrack WHERE PlaylistId = {0}", id);
                         System.Text.StringBuilder sb = new System.Text.StringBuilder("BEGIN TRANSACTION;");
-                        string[] trackIds = ids.Split(',');
+                        string[] trackIds = ids.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                         for (i = 0; i < trackIds.Length; i++)
                         {
                             sb.Append(string.Format("INSERT INTO tblPlaylistTrack(PlaylistId, TrackId) VALUES({0}, {1});", id, Convert.ToInt32(trackIds[i])));

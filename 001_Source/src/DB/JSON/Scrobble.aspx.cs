@@ -58,6 +58,12 @@ namespace CALRIBEX.DB.JSON
 						length = reader["TrackDuration"].ToString();
 						tracknumber = reader["TrackNumber"].ToString();
 					}
+					else
+					{
+						status = "TrackNotFound";
+						this.Response.Write("{\"status\":\"" + status + "\"}");
+						this.Response.End();
+					}
 				}
 			}
 
@@ -121,7 +127,14 @@ namespace CALRIBEX.DB.JSON
 
 					if(mode == "nowplaying")
 					{
-						response = c.UploadString(nurl + "?s=" + ss + "&a=" + artist + "&t=" + title + "&b=" + album + "&l=" + length + "&n=" + tracknumber, "POST", "");
+						try
+						{
+							response = c.UploadString(nurl + "?s=" + ss + "&a=" + artist + "&t=" + title + "&b=" + album + "&l=" + length + "&n=" + tracknumber, "POST", "");
+						}
+						catch
+						{
+							status = "TIMEOUT";
+						}
 					}
 					else if (mode == "submit")
 					{
@@ -167,6 +180,7 @@ namespace CALRIBEX.DB.JSON
 									}
 									catch
 									{
+										response = "";
 									}
 
 									values = response.Split('\n');

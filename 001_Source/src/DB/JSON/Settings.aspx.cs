@@ -32,10 +32,10 @@ namespace CALRIBEX.DB.JSON
 						{
 							if (rdr.Read())
 							{
-								sb.Append("\"LastFmUser\":\"" + rdr["LastFmUser"].ToString() + "\",");
+								sb.Append("\"LastFmUser\":\"" + HttpUtility.JavaScriptStringEncode(rdr["LastFmUser"].ToString()) + "\",");
 								sb.Append("\"LastFmPassword\":\"\",");
 								sb.Append("\"LastFmEnabled\":" + (Convert.ToInt32(rdr["LastFmEnabled"]) == 1).ToString().ToLower() + ",");
-								sb.Append("\"Theme\":\"" + rdr["Theme"].ToString() + "\"");
+								sb.Append("\"Theme\":\"" + HttpUtility.JavaScriptStringEncode(rdr["Theme"].ToString()) + "\"");
 							}
 						}
 					}

@@ -28,21 +28,22 @@ namespace CALRIBEX.DB.JSON
 				#region Search
 				case "search":
 					WebRequest webRequest = WebRequest.Create("http://en.wikipedia.org/w/api.php?action=opensearch&format=json&limit=25&search=" + Server.UrlEncode(query));
-					WebResponse webResponse = webRequest.GetResponse();
-					StreamReader reader = new StreamReader(webResponse.GetResponseStream());
-					string searchResult = reader.ReadToEnd();
-
-					if(searchResult != null)
+					using (WebResponse webResponse = webRequest.GetResponse())
+					using (StreamReader reader = new StreamReader(webResponse.GetResponseStream()))
 					{
-						// remove [" ... "]
-						searchResult = searchResult.Substring(searchResult.IndexOf(",[") + 1);
-						// remove trailing ]
-						searchResult = searchResult.Substring(0, searchResult.Length - 1);
-					}
-					reader.Dispose();
+						string searchResult = reader.ReadToEnd();
 
-					// return
-					Response.Write(searchResult);
+						if(searchResult != null)
+						{
+							// remove [" ... "]
+							searchResult = searchResult.Substring(searchResult.IndexOf(",[") + 1);
+							// remove trailing ]
+							searchResult = searchResult.Substring(0, searchResult.Length - 1);
+						}
+
+						// return
+						Response.Write(searchResult);
+					}
 
 					break;
 				#endregion
