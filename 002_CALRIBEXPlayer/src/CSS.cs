@@ -74,12 +74,12 @@ namespace CALRIBEX.Player
                         // Parse the style
                         var style = rule.Substring(1, (rule.IndexOf('{') - 1)).Trim();
                         var declarations = rule.Substring(rule.IndexOf('{') + 1).Trim();
-                        var declaration = declarations.Split(';');
+                        var declaration = declarations.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 
-                        var newRule = new Rule(style, declaration.Length - 1);
+                        var newRule = new Rule(style, declaration.Length);
 
 
-                        for (int i = 0; i < declaration.Length - 1; i++)
+                        for (int i = 0; i < declaration.Length; i++)
                         {
                             string dec = declaration[i];
                             string[] split = dec.Split(':');
@@ -176,6 +176,10 @@ namespace CALRIBEX.Player
             int r, g, b, rgba;
 
             hex = hex.TrimStart('#');
+            if (hex.Length == 3)
+            {
+                hex = new string(new char[] { hex[0], hex[0], hex[1], hex[1], hex[2], hex[2] });
+            }
             rgba = (int)(long.Parse(hex, System.Globalization.NumberStyles.HexNumber));
             r = (rgba & 0xff0000) >> 16;
             g = (rgba & 0x00ff00) >> 8;

@@ -427,7 +427,7 @@ namespace CALRIBEX.Player
             m_PrevTrackPlayTime = Convert.ToInt32(playTime / 1000.0).ToString();
             DateTime origin = Convert.ToDateTime("1/1/1970 00:00:00");
             TimeSpan elasped = startTime.Subtract(origin);
-            m_PrevTrackStartTime = ((((elasped.Days * 24 + elasped.Hours) * 60 + elasped.Minutes) * 60) + elasped.Seconds).ToString();
+            m_PrevTrackStartTime = (((((long)elasped.Days * 24 + elasped.Hours) * 60 + elasped.Minutes) * 60) + elasped.Seconds).ToString();
         }
     }
 }
